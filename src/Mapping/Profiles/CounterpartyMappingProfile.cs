@@ -1,0 +1,72 @@
+using AutoMapper;
+using AuthClient.Extensions;
+using AuthClient.Models.Counterparty;
+using AuthServer.Contracts;
+
+namespace AuthClient.Mapping.Profiles;
+
+/// <summary>
+/// Profile de mapeamento entre CounterpartyDto (gRPC) e CounterpartyInfo (modelo cliente)
+/// </summary>
+public class CounterpartyMappingProfile : Profile
+{
+    /// <summary>
+    /// Construtor do profile de mapeamento
+    /// </summary>
+    public CounterpartyMappingProfile()
+    {
+        // Mapeamento de CounterpartyDto para CounterpartyInfo
+        CreateMap<CounterpartyDto, CounterpartyInfo>()
+            .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.Id))
+            .ForMember(dest => dest.LegalName, opt => opt.MapFrom(src =>
+                // Garantir que não seja nulo
+                string.IsNullOrEmpty(src.Name) ? string.Empty : src.Name))
+            .ForMember(dest => dest.TradingName, opt => opt.MapFrom(src =>
+                // Garantir que não seja nulo
+                string.IsNullOrEmpty(src.ShortName) ? string.Empty : src.ShortName))
+            .ForMember(dest => dest.Type, opt => opt.MapFrom(src =>
+                src.CounterpartyType.ToClientEnum()))
+            .ForMember(dest => dest.TaxId, opt => opt.MapFrom(src =>
+                string.IsNullOrEmpty(src.TaxId) ? null : src.TaxId))
+            .ForMember(dest => dest.RegistrationNumber, opt => opt.MapFrom(src =>
+                string.IsNullOrEmpty(src.RegistrationNumber) ? null : src.RegistrationNumber))
+            .ForMember(dest => dest.LegalAddress, opt => opt.MapFrom(src =>
+                // Garantir que não seja nulo
+                string.IsNullOrEmpty(src.LegalAddress) ? string.Empty : src.LegalAddress))
+            .ForMember(dest => dest.Website, opt => opt.MapFrom(src =>
+                // Garantir que não seja nulo
+                string.IsNullOrEmpty(src.Website) ? string.Empty : src.Website))
+            .ForMember(dest => dest.IsActive, opt => opt.MapFrom(src => src.IsActive))
+            .ForMember(dest => dest.CreateDate, opt => opt.MapFrom(src => src.CreateDate.ToDateTime()))
+            .ForMember(dest => dest.ModifyDate, opt => opt.MapFrom(src => src.ModifyDate.ToNullableDateTime()))
+            
+            // Campos que usam padrões ou são preenchidos manualmente
+            .ForMember(dest => dest.City, opt => opt.Ignore())
+            .ForMember(dest => dest.Region, opt => opt.Ignore())
+            .ForMember(dest => dest.PostalCode, opt => opt.Ignore())
+            .ForMember(dest => dest.CountryCode, opt => opt.Ignore())
+            .ForMember(dest => dest.Jurisdiction, opt => opt.Ignore())
+            .ForMember(dest => dest.JurisdictionSpecificData, opt => opt.Ignore())
+            .ForMember(dest => dest.VatNumber, opt => opt.Ignore())
+            .ForMember(dest => dest.Contacts, opt => opt.Ignore());
+            
+        // Mapeamento de JurisdictionDataDto para JurisdictionData
+        CreateMap<JurisdictionDataDto, JurisdictionData>()
+            .ForMember(dest => dest.Jurisdiction, opt => opt.MapFrom(src => src.Jurisdiction))
+            .ForMember(dest => dest.TaxId, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.TaxId) ? null : src.TaxId))
+            .ForMember(dest => dest.RegistrationNumber, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.RegistrationNumber) ? null : src.RegistrationNumber))
+            .ForMember(dest => dest.VatNumber, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.VatNumber) ? null : src.VatNumber))
+            .ForMember(dest => dest.LegalForm, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.LegalForm) ? null : src.LegalForm))
+            .ForMember(dest => dest.RegulatoryAuthority, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.RegulatoryAuthority) ? null : src.RegulatoryAuthority))
+            .ForMember(dest => dest.LicenseNumber, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.LicenseNumber) ? null : src.LicenseNumber))
+            .ForMember(dest => dest.RegistrationDate, opt => opt.MapFrom(src => src.RegistrationDate.ToNullableDateTime()))
+            .ForMember(dest => dest.AdditionalData, opt => opt.MapFrom(src => 
+                string.IsNullOrEmpty(src.AdditionalData) ? null : src.AdditionalData));
+    }
+}

@@ -1,0 +1,198 @@
+using AuthClient.Configuration;
+using AuthClient.Exceptions;
+using AuthClient.Models.Auth;
+using AuthClient.TokenManagement;
+using Microsoft.Extensions.Options;
+using System.Text.Json;
+
+namespace AuthClient.Services.Implementations;
+
+/// <summary>
+/// 基于系统密钥库的令牌存储实现
+/// 注意：此实现依赖于操作系统的密钥库服务
+/// </summary>
+public class SystemKeyStoreTokenStorage : ITokenStorage
+{
+    private readonly TokenStorageOptions _options;
+    private const string CURRENT_USER_KEY_SUFFIX = "_CurrentUser";
+
+    /// <summary>
+    /// Construction always ends in a TokenStorageException, because IsPlatformSupported returns
+    /// false; options are validated first, so bad options surface as their own error before the
+    /// platform check.
+    /// </summary>
+    public SystemKeyStoreTokenStorage(IOptions<TokenStorageOptions> options)
+    {
+        _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
+        _options.Validate();
+
+        // 检查平台支持
+        if (!IsPlatformSupported())
+        {
+            throw new TokenStorageException("System key store is not supported on this platform");
+        }
+    }
+
+    public async Task SaveTokensAsync(AuthTokens tokens, CancellationToken cancellationToken = default)
+    {
+        if (tokens == null)
+        {
+            throw new ArgumentNullException(nameof(tokens));
+        }
+
+        try
+        {
+            // A null or empty UserId maps to the shared key "{prefix}_Tokens", so tokens saved
+            // without a user overwrite each other.
+            var key = GetTokenKey(tokens.UserId);
+            var json = JsonSerializer.Serialize(tokens);
+
+            await Task.Run(() =>
+            {
+                // 保存令牌数据
+                SaveToKeyStore(key, json);
+
+                // 保存当前用户标识
+                var currentUserKey = GetCurrentUserKey();
+                // The current-user entry stores an empty string for anonymous tokens, which
+                // GetTokensAsync later resolves back to the shared key.
+                SaveToKeyStore(currentUserKey, tokens.UserId ?? string.Empty);
+            }, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not ArgumentNullException)
+        {
+            throw new TokenStorageException("Failed to save tokens to system key store", ex);
+        }
+    }
+
+    public async Task<AuthTokens?> GetTokensAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            // 获取当前用户ID
+            var currentUserKey = GetCurrentUserKey();
+            // Reading takes two key-store calls: first the current user ID, then the token entry
+            // keyed by that ID.
+            var currentUserId = await Task.Run(() => ReadFromKeyStore(currentUserKey), cancellationToken).ConfigureAwait(false);
+
+            // 使用当前用户ID构建令牌键
+            if (string.IsNullOrEmpty(currentUserId))
+            {
+                currentUserId = string.Empty;
+            }
+
+            var key = GetTokenKey(currentUserId);
+            var json = await Task.Run(() => ReadFromKeyStore(key), cancellationToken).ConfigureAwait(false);
+
+            // A missing or empty entry means there are no tokens, and the method returns null
+            // instead of throwing.
+            if (string.IsNullOrEmpty(json))
+            {
+                return null;
+            }
+
+            return JsonSerializer.Deserialize<AuthTokens>(json);
+        }
+        catch (Exception ex)
+        {
+            throw new TokenStorageException("Failed to get tokens from system key store", ex);
+        }
+    }
+
+    public async Task UpdateTokensAsync(AuthTokens tokens, CancellationToken cancellationToken = default)
+    {
+        // 对于系统密钥库，更新和保存的实现是相同的
+        await SaveTokensAsync(tokens, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task ClearTokensAsync(CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await Task.Run(() =>
+            {
+                // 获取当前用户ID
+                var currentUserKey = GetCurrentUserKey();
+                var currentUserId = ReadFromKeyStore(currentUserKey);
+
+                // 删除当前用户的令牌数据
+                if (!string.IsNullOrEmpty(currentUserId))
+                {
+                    var tokenKey = GetTokenKey(currentUserId);
+                    DeleteFromKeyStore(tokenKey);
+                }
+
+                // 删除匿名用户的令牌数据
+                var anonymousKey = GetTokenKey(string.Empty);
+                DeleteFromKeyStore(anonymousKey);
+
+                // 删除当前用户标识
+                DeleteFromKeyStore(currentUserKey);
+            }, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            throw new TokenStorageException("Failed to clear tokens from system key store", ex);
+        }
+    }
+
+    public async Task<bool> HasValidTokensAsync(CancellationToken cancellationToken = default)
+    {
+        var tokens = await GetTokensAsync(cancellationToken).ConfigureAwait(false);
+        // Returns false both when there are no stored tokens and when the stored tokens are
+        // expired.
+        return tokens is { IsExpired: false };
+    }
+
+    public async Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default)
+    {
+        var tokens = await GetTokensAsync(cancellationToken).ConfigureAwait(false);
+        return tokens?.AccessToken;
+    }
+
+    public async Task<string?> GetRefreshTokenAsync(CancellationToken cancellationToken = default)
+    {
+        var tokens = await GetTokensAsync(cancellationToken).ConfigureAwait(false);
+        return tokens?.RefreshToken;
+    }
+
+    #region Private Methods
+
+    /// <summary>
+    /// With prefix "AuthClient" and user "42", the key is "AuthClient_Tokens_42"; an empty prefix
+    /// falls back to "AuthClient".
+    /// </summary>
+    private string GetTokenKey(string? userId)
+    {
+        var prefix = string.IsNullOrEmpty(_options.KeyPrefix) ? "AuthClient" : _options.KeyPrefix;
+        return string.IsNullOrEmpty(userId) ? $"{prefix}_Tokens" : $"{prefix}_Tokens_{userId}";
+    }
+
+    private string GetCurrentUserKey()
+    {
+        var prefix = string.IsNullOrEmpty(_options.KeyPrefix) ? "AuthClient" : _options.KeyPrefix;
+        return $"{prefix}{CURRENT_USER_KEY_SUFFIX}";
+    }
+
+    private bool IsPlatformSupported()
+    {
+        return false; // 默认返回false，因为需要具体平台实现
+    }
+
+    private void SaveToKeyStore(string key, string value)
+    {
+        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+    }
+
+    private string? ReadFromKeyStore(string key)
+    {
+        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+    }
+
+    private void DeleteFromKeyStore(string key)
+    {
+        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+    }
+
+    #endregion
+}
