@@ -44,8 +44,8 @@ public class SystemKeyStoreExample
             // KeyPrefix будет "AuthClient" по умолчанию
         });
 
-        // Every SystemKeyStoreTokenStorage method throws PlatformNotSupportedException. Nothing in
-        // Main catches it outside Example4, so the first await below ends the program.
+        // Where the platform has no key store, construction throws TokenStorageException. Nothing
+        // in Main catches it outside Example4, so that ends the program.
         var storage = new SystemKeyStoreTokenStorage(options);
 
         // Создаем тестовые токены
@@ -184,8 +184,8 @@ public class SystemKeyStoreExample
     {
         Console.WriteLine("=== Пример 4: Обработка ошибок платформы ===");
         
-        // Everything is inside this try, because any storage call throws
-        // PlatformNotSupportedException and lands in the outer catch.
+        // Everything is inside this try, so a storage error (TokenStorageException where the
+        // platform has no key store) lands in the outer catch.
         try
         {
             var options = Options.Create(new TokenStorageOptions
@@ -236,8 +236,7 @@ public class SystemKeyStoreExample
         }
         catch (Exception ex)
         {
-            // Reports the exception type, so PlatformNotSupportedException from the storage is
-            // shown by name.
+            // Reports the exception type, so an exception from the storage is shown by name.
             Console.WriteLine($"Ошибка: {ex.GetType().Name} - {ex.Message}");
             Console.WriteLine("Платформа: Linux - функциональность Secret Service еще не реализована");
         }

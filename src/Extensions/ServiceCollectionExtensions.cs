@@ -110,7 +110,7 @@ public static class ServiceCollectionExtensions
             {
                 TokenStorageType.InMemory => new InMemoryTokenStorage(Options.Create(storageOptions), loggerFactory.CreateLogger<InMemoryTokenStorage>()),
                 TokenStorageType.File => new FileTokenStorage(Options.Create(storageOptions), loggerFactory.CreateLogger<FileTokenStorage>()),
-                TokenStorageType.SystemKeyStore => throw new NotImplementedException("SystemKeyStore storage type is not implemented yet"),
+                TokenStorageType.SystemKeyStore => new SystemKeyStoreTokenStorage(Options.Create(storageOptions), loggerFactory.CreateLogger<SystemKeyStoreTokenStorage>()),
                 TokenStorageType.Custom => throw new InvalidOperationException("For custom storage type use AddCustomTokenStorage method"),
                 _ => throw new NotSupportedException($"Storage type {storageOptions.StorageType} is not supported")
             };
@@ -119,8 +119,13 @@ public static class ServiceCollectionExtensions
 
         // Регистрируем сервисы
         services.AddSingleton<ITokenRefreshService, TokenRefreshService>();
+        // The same singleton is started and stopped by the host as a hosted service.
+        services.AddHostedService(serviceProvider => (TokenRefreshService)serviceProvider.GetRequiredService<ITokenRefreshService>());
+        services.AddSingleton<AutoMapperValidator>();
+        services.AddHostedService<AutoMapperValidationService>();
+        services.AddMemoryCache();
         // The remaining services are scoped, so they must not be resolved directly from a
-        // singleton such as TokenRefreshService.
+        // singleton such as TokenRefreshService, which opens a scope for them.
         services.AddScoped<IAuthenticationService, AuthenticationService>();
         services.AddScoped<IUserRegistrationService, UserRegistrationService>();
         services.AddScoped<ITokenManagementService, TokenManagementService>();
@@ -198,12 +203,16 @@ public static class ServiceCollectionExtensions
                     // The handlers are transient, so each handler chain the factory builds gets
                     // its own instances.
                     var circuitBreakerHandler = builder.Services.GetRequiredService<CircuitBreakerAuthHandler>();
-                    var s2sAuthHandler = builder.Services.GetRequiredService<ServiceToServiceAuthHandler>();
                     
                     // Добавляем в правильном порядке:
                     // 1. Circuit Breaker (ПЕРВЫЙ - обрабатывает ошибки)
                     // 2. S2S Authentication (ВТОРОЙ - добавляет заголовки аутентификации)
                     builder.AdditionalHandlers.Add(circuitBreakerHandler);
+                    // The AuthService client is the one IServiceToServiceAuthenticationService
+                    // itself logs in with, so its chain gets no S2S handler (that would loop).
+                    if (builder.Name == nameof(AuthServer.Contracts.AuthService.AuthServiceClient))
+                        return;
+                    var s2sAuthHandler = builder.Services.GetRequiredService<ServiceToServiceAuthHandler>();
                     // AdditionalHandlers runs in list order, outermost first, so the circuit
                     // breaker wraps the S2S handler and sees its failures.
                     builder.AdditionalHandlers.Add(s2sAuthHandler);

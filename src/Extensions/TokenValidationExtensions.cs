@@ -19,8 +19,9 @@ public static class TokenValidationExtensions
     /// <returns>Коллекция сервисов для цепочки вызовов</returns>
     public static IServiceCollection AddTokenValidation(this IServiceCollection services, IConfiguration configuration)
     {
-        // The configuration argument is ignored here; no TokenValidationOptions are registered, so
-        // the middleware must be able to resolve without them.
+        // The "TokenValidation" section is bound once, here; without the section the middleware
+        // gets the defaults.
+        services.AddSingleton(configuration.GetSection("TokenValidation").Get<TokenValidationOptions>() ?? new TokenValidationOptions());
         services.AddSingleton<TokenValidationMiddleware>();
         return services;
     }
@@ -65,8 +66,8 @@ public static class TokenValidationExtensions
     /// <returns>Построитель приложения для цепочки вызовов</returns>
     public static IApplicationBuilder UseAuthClient(this IApplicationBuilder app)
     {
-        // ServiceToServiceAuthMiddleware is not registered by any method shown here, so activation
-        // depends on whether it implements IMiddleware.
+        // ServiceToServiceAuthMiddleware is convention-based, so it needs no registration of its
+        // own; it takes IServiceToServiceAuthenticationService, which AddAuthClient registers.
         return app.UseMiddleware<ServiceToServiceAuthMiddleware>();
     }
 }

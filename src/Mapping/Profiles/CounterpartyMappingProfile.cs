@@ -2,6 +2,7 @@ using AutoMapper;
 using AuthClient.Extensions;
 using AuthClient.Models.Counterparty;
 using AuthServer.Contracts;
+using System.Text.Json;
 
 namespace AuthClient.Mapping.Profiles;
 
@@ -48,7 +49,10 @@ public class CounterpartyMappingProfile : Profile
             .ForMember(dest => dest.Jurisdiction, opt => opt.Ignore())
             .ForMember(dest => dest.JurisdictionSpecificData, opt => opt.Ignore())
             .ForMember(dest => dest.VatNumber, opt => opt.Ignore())
-            .ForMember(dest => dest.Contacts, opt => opt.Ignore());
+            .ForMember(dest => dest.Contacts, opt => opt.Ignore())
+            // City, Region, PostalCode, CountryCode, Jurisdiction and JurisdictionSpecificData come back
+            // from the JSON that create and update send in additional_info.
+            .AfterMap((src, dest) => ReadAdditionalInfo(src.AdditionalInfo, dest));
             
         // Mapeamento de JurisdictionDataDto para JurisdictionData
         CreateMap<JurisdictionDataDto, JurisdictionData>()
@@ -68,5 +72,41 @@ public class CounterpartyMappingProfile : Profile
             .ForMember(dest => dest.RegistrationDate, opt => opt.MapFrom(src => src.RegistrationDate.ToNullableDateTime()))
             .ForMember(dest => dest.AdditionalData, opt => opt.MapFrom(src => 
                 string.IsNullOrEmpty(src.AdditionalData) ? null : src.AdditionalData));
+    }
+
+    /// <summary>
+    /// Reads the address and jurisdiction fields from the additional_info JSON
+    /// ({"City","Region","PostalCode","CountryCode","Jurisdiction","SpecificData"}). Text that is
+    /// empty or not such JSON leaves the defaults.
+    /// </summary>
+    private static void ReadAdditionalInfo(string additionalInfo, CounterpartyInfo dest)
+    {
+        if (string.IsNullOrEmpty(additionalInfo))
+        {
+            return;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(additionalInfo);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return;
+            }
+
+            string? Read(string name) =>
+                root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+            dest.City = Read("City") ?? string.Empty;
+            dest.Region = Read("Region") ?? string.Empty;
+            dest.PostalCode = Read("PostalCode") ?? string.Empty;
+            dest.CountryCode = Read("CountryCode") ?? string.Empty;
+            dest.Jurisdiction = Read("Jurisdiction") ?? string.Empty;
+            dest.JurisdictionSpecificData = Read("SpecificData");
+        }
+        catch (JsonException)
+        {
+        }
     }
 }

@@ -269,9 +269,8 @@ public class CounterpartyService : ICounterpartyService
             // call, with the same null-to-empty rule for every field except SpecificData.
             var additionalInfo = JsonSerializer.Serialize(jurisdictionData);
 
-            // The serialized jurisdiction JSON is sent in Notes. The request sets no
-            // AdditionalInfo and no counterparty type, so the counterpartyType argument does not
-            // reach the server here.
+            // The serialized jurisdiction JSON is sent in AdditionalInfo, as on create. A null
+            // counterpartyType keeps the type read in the snapshot.
             var request = new UpdateCounterpartyRequest
             {
                 CounterpartyId = counterpartyId,
@@ -285,7 +284,8 @@ public class CounterpartyService : ICounterpartyService
                 Website = website ?? string.Empty,
                 BankDetails = current.BankDetails ?? string.Empty,
                 ReliabilityRating = current.ReliabilityRating,
-                Notes = additionalInfo
+                CounterpartyType = counterpartyType.HasValue ? ConvertToProtoCounterpartyType(counterpartyType.Value) : current.CounterpartyType,
+                AdditionalInfo = additionalInfo
             };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(

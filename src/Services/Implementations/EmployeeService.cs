@@ -194,10 +194,11 @@ public class EmployeeService : IEmployeeService
                 EmployeeId = employeeId,
                 DepartmentId = departmentId ?? string.Empty,
                 PositionId = positionId ?? string.Empty,
-                EmployeeStatus = (int)employeeStatus.GetValueOrDefault(),
                 EmployeeNumber = employeeNumber ?? string.Empty,
                 Notes = notes ?? string.Empty
             };
+            // A null status leaves the optional field unset, so the server keeps the current status.
+            if (employeeStatus.HasValue) request.EmployeeStatus = (int)employeeStatus.Value;
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.UpdateEmployeeAsync(

@@ -131,7 +131,7 @@ public class FingerprintTokenPayload
     /// <summary>
     /// Конвертирует в строку с разделителем |
     /// </summary>
-    public string ToString()
+    public override string ToString()
     {
         // Fields are joined with '|' in declaration order. CreatedAt uses the round-trip "O"
         // format, e.g. 2024-01-01T00:00:00.0000000Z.
@@ -235,4 +235,11 @@ public class FingerprintTokenPayloadJsonConverter : JsonConverter<FingerprintTok
         writer.WriteString("DeviceFingerprint", value.DeviceFingerprint);
         writer.WriteEndObject();
     }
+}
+
+/// <summary>
+/// Код ошибки проверки fingerprint токена
+/// </summary>
+public enum FingerprintTokenErrorCode
+{
 }

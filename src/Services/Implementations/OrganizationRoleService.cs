@@ -60,9 +60,10 @@ public class OrganizationRoleService : IOrganizationRoleService
                 Name = name,
                 Description = description ?? string.Empty,
                 Code = string.Empty,
-                TwoFactorEnabled = false,
-                TwoFactorType = TwoFactorAuthType.TwoFactorAuthNone,
-                TwoFactorPeriodDays = 0
+                TwoFactorEnabled = twoFactorType != 0,
+                TwoFactorType = (TwoFactorAuthType)twoFactorType,
+                TwoFactorPeriodDays = 0,
+                OrganizationId = organizationId
             };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(async () =>
@@ -178,10 +179,10 @@ public class OrganizationRoleService : IOrganizationRoleService
             var request = new UpdateOrganizationRoleRequest
             {
                 RoleId = organizationRoleId,
-                Name = name,
+                Name = name ?? string.Empty,
                 Description = description ?? string.Empty,
-                TwoFactorEnabled = false,
-                TwoFactorType = TwoFactorAuthType.TwoFactorAuthNone,
+                TwoFactorEnabled = (twoFactorType ?? 0) != 0,
+                TwoFactorType = (TwoFactorAuthType)(twoFactorType ?? 0),
                 TwoFactorPeriodDays = 0
             };
 
@@ -395,7 +396,9 @@ public class OrganizationRoleService : IOrganizationRoleService
 
             var request = new GetOrganizationRolesRequest
             {
-                OrganizationId = organizationId
+                OrganizationId = organizationId,
+                Page = page,
+                PageSize = pageSize
             };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(async () =>

@@ -60,15 +60,16 @@ public class OrganizationService : IOrganizationService
 			_logger.LogInformation("Создание организации: {Code} - {Name}",
 				code, name);
 
-			// twoFactorEnabled and twoFactorType are accepted but never placed on the request, so
-			// a create always goes out without 2FA settings. Null description and parent are sent
-			// as empty strings because proto3 string fields cannot hold null.
+			// twoFactorEnabled and twoFactorType go out on the request. Null description and parent
+			// are sent as empty strings because proto3 string fields cannot hold null.
 			var request = new CreateOrganizationRequest
 			{
 				Code = code,
 				Name = name,
 				Description = description ?? string.Empty,
-				ParentOrganizationId = parentOrganizationId ?? string.Empty
+				ParentOrganizationId = parentOrganizationId ?? string.Empty,
+				TwoFactorEnabled = twoFactorEnabled,
+				TwoFactorType = ConvertToProtoTwoFactorAuthType(twoFactorType)
 			};
 
 			// The deadline is computed inside the lambda, so each retry attempt gets a fresh

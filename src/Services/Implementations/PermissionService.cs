@@ -22,7 +22,7 @@ namespace AuthClient.Services.Implementations;
 /// </summary>
 public class PermissionService : IPermissionService
 {
-    private readonly RoleService.RoleServiceClient _grpcClient;
+    private readonly AuthServer.Contracts.RoleService.RoleServiceClient _grpcClient;
     private readonly AuthClientOptions _options;
     private readonly ILogger<PermissionService> _logger;
     private readonly IMapper _mapper;
@@ -31,7 +31,7 @@ public class PermissionService : IPermissionService
     /// Initializes a new instance of the <see cref="PermissionService"/> class.
     /// </summary>
     public PermissionService(
-        RoleService.RoleServiceClient grpcClient,
+        AuthServer.Contracts.RoleService.RoleServiceClient grpcClient,
         IOptions<AuthClientOptions> options,
         ILogger<PermissionService> logger,
         IMapper mapper)

@@ -105,6 +105,7 @@ public class RegistrationService : IRegistrationService
             
             var grpcRequest = new AuthServer.Contracts.SubmitRegistrationRequest
             {
+                ServiceId = serviceId,
                 TelegramId = request.TelegramId ?? 0,
                 FirstName = request.FirstName,
                 LastName = request.LastName,
@@ -157,6 +158,7 @@ public class RegistrationService : IRegistrationService
             // Статус доступен без авторизации
             var grpcRequest = new GetRegistrationStatusRequest
             {
+                ServiceId = serviceId,
                 TelegramId = telegramId
             };
 
@@ -179,7 +181,7 @@ public class RegistrationService : IRegistrationService
                     LastName = response.Request.LastName,
                     Username = response.Request.Username,
                     PhoneNumber = response.Request.PhoneNumber,
-                    Status = response.Request.Status,
+                    Status = response.Request.Status.ToClientEnum(),
                     CreateDate = TypeConversionExtensions.ToDateTime(response.Request.CreateDate),
                     AdminComment = response.Request.ProcessingComment,
                     UserMessage = string.Empty, // UserMessage отсутствует в RegistrationRequestDto
@@ -219,6 +221,7 @@ public class RegistrationService : IRegistrationService
             // Отмена заявки не требует авторизации (пользователь отменяет свою заявку)
             var grpcRequest = new AuthServer.Contracts.CancelRegistrationRequest
             {
+                ServiceId = serviceId,
                 TelegramId = telegramId
             };
 
@@ -260,10 +263,13 @@ public class RegistrationService : IRegistrationService
 
             var grpcRequest = new AuthServer.Contracts.ListRegistrationRequestsRequest
             {
+                ServiceId = serviceId,
                 Status = (AuthServer.Contracts.RegistrationStatus)(status.HasValue ? (int)status.Value : 0),
                 Page = page,
                 PageSize = pageSize
             };
+            // No status given: the filter is left unset, so every status is listed.
+            if (!status.HasValue) grpcRequest.ClearStatus();
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.ListAsync(grpcRequest, headers, deadline: DateTime.UtcNow.Add(_options.OperationTimeout), cancellationToken: cancellationToken),
@@ -281,7 +287,7 @@ public class RegistrationService : IRegistrationService
                 LastName = r.LastName,
                 Username = r.Username,
                 PhoneNumber = r.PhoneNumber,
-                Status = r.Status,
+                Status = r.Status.ToClientEnum(),
                 CreateDate = TypeConversionExtensions.ToDateTime(r.CreateDate),
                 AdminComment = r.ProcessingComment,
                 UserMessage = string.Empty, // UserMessage отсутствует в RegistrationRequestDto
@@ -324,6 +330,7 @@ public class RegistrationService : IRegistrationService
 
             var grpcRequest = new AuthServer.Contracts.ApproveRegistrationRequest
             {
+                ServiceId = serviceId,
                 RequestId = request.RequestId,
                 AdminComment = request.AdminComment ?? string.Empty,
                 FirstName = request.FirstName ?? string.Empty,
@@ -371,6 +378,7 @@ public class RegistrationService : IRegistrationService
 
             var grpcRequest = new AuthServer.Contracts.RejectRegistrationRequest
             {
+                ServiceId = serviceId,
                 RequestId = requestId,
                 AdminComment = adminComment ?? string.Empty
             };

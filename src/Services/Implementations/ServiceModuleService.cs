@@ -837,7 +837,7 @@ namespace AuthClient.Services.Implementations
 
         /// <inheritdoc />
         public async Task<ServiceModuleLinksListResult> ListServiceModuleLinksAsync(
-            string moduleId,
+            string? moduleId,
             bool activeOnly = true,
             int page = 1,
             int pageSize = 50,
@@ -851,7 +851,7 @@ namespace AuthClient.Services.Implementations
                 // from the reply, while Page and PageSize echo the request.
                 var request = new ListServiceModuleLinksRequest
                 {
-                    ModuleId = moduleId,
+                    ModuleId = moduleId ?? string.Empty,
                     ActiveOnly = activeOnly,
                     Page = page,
                     PageSize = pageSize

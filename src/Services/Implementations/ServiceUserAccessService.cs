@@ -16,7 +16,7 @@ namespace AuthClient.Services.Implementations;
 /// <inheritdoc />
 public class ServiceUserAccessService : IServiceUserAccessService
 {
-    private readonly ServiceManagementService.ServiceManagementServiceClient _grpcClient;
+    private readonly AuthServer.Contracts.ServiceManagementService.ServiceManagementServiceClient _grpcClient;
     private readonly AuthClientOptions _options;
     private readonly ILogger<ServiceUserAccessService> _logger;
     private readonly IMemoryCache _cache;
@@ -30,7 +30,7 @@ public class ServiceUserAccessService : IServiceUserAccessService
     private static readonly TimeSpan DefaultCacheDuration = TimeSpan.FromMinutes(5);
 
     public ServiceUserAccessService(
-        ServiceManagementService.ServiceManagementServiceClient grpcClient,
+        AuthServer.Contracts.ServiceManagementService.ServiceManagementServiceClient grpcClient,
         IOptions<AuthClientOptions> options,
         ILogger<ServiceUserAccessService> logger,
         IMemoryCache cache,

@@ -2,7 +2,9 @@ using AuthClient.Configuration;
 using AuthClient.Exceptions;
 using AuthClient.Models.Auth;
 using AuthClient.TokenManagement;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace AuthClient.Services.Implementations;
@@ -17,14 +19,13 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
     private const string CURRENT_USER_KEY_SUFFIX = "_CurrentUser";
 
     /// <summary>
-    /// Construction always ends in a TokenStorageException, because IsPlatformSupported returns
-    /// false; options are validated first, so bad options surface as their own error before the
-    /// platform check.
+    /// The options are not validated here: tokens go to the key store unencrypted, so
+    /// EncryptionKey plays no part. The logger is accepted but not stored. Construction ends in a
+    /// TokenStorageException where the platform has no key store (see IsPlatformSupported).
     /// </summary>
-    public SystemKeyStoreTokenStorage(IOptions<TokenStorageOptions> options)
+    public SystemKeyStoreTokenStorage(IOptions<TokenStorageOptions> options, ILogger<SystemKeyStoreTokenStorage>? logger = null)
     {
         _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
-        _options.Validate();
 
         // 检查平台支持
         if (!IsPlatformSupported())
@@ -174,24 +175,69 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
         return $"{prefix}{CURRENT_USER_KEY_SUFFIX}";
     }
 
+    /// <summary>
+    /// Supported on Linux where the Secret Service client secret-tool is on the PATH.
+    /// </summary>
     private bool IsPlatformSupported()
     {
-        return false; // 默认返回false，因为需要具体平台实现
+        return OperatingSystem.IsLinux() &&
+               (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
+                   .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+                   .Any(dir => File.Exists(Path.Combine(dir, "secret-tool")));
     }
 
     private void SaveToKeyStore(string key, string value)
     {
-        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+        RunSecretTool(value, "store", "--label", key, "application", "AuthClient", "key", key);
     }
 
     private string? ReadFromKeyStore(string key)
     {
-        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+        // secret-tool lookup exits with 1 and prints nothing when no entry matches.
+        var (exitCode, output) = RunSecretTool(null, "lookup", "application", "AuthClient", "key", key);
+        return exitCode == 0 ? output : null;
     }
 
     private void DeleteFromKeyStore(string key)
     {
-        throw new PlatformNotSupportedException("System key store is not implemented for this platform");
+        RunSecretTool(null, "clear", "application", "AuthClient", "key", key);
+    }
+
+    /// <summary>
+    /// Runs secret-tool with the secret (if any) on standard input; a store that fails throws.
+    /// </summary>
+    private static (int ExitCode, string Output) RunSecretTool(string? input, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo("secret-tool")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        foreach (var argument in arguments)
+        {
+            startInfo.ArgumentList.Add(argument);
+        }
+
+        using var process = Process.Start(startInfo)
+            ?? throw new InvalidOperationException("Failed to start secret-tool");
+        if (input != null)
+        {
+            process.StandardInput.Write(input);
+        }
+        process.StandardInput.Close();
+
+        var output = process.StandardOutput.ReadToEnd();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+
+        if (input != null && process.ExitCode != 0)
+        {
+            throw new InvalidOperationException($"secret-tool {arguments[0]} failed: {error}");
+        }
+
+        return (process.ExitCode, output);
     }
 
     #endregion

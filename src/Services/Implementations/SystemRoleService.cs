@@ -232,7 +232,7 @@ public class SystemRoleService : ISystemRoleService
 
     public async Task<RoleResult> UpdateSystemRoleAsync(
         string systemRoleId,
-        string name,
+        string? name,
         string? description,
         bool? twoFactorEnabled = null,
         TwoFactorAuthType? twoFactorType = null,
@@ -249,7 +249,7 @@ public class SystemRoleService : ISystemRoleService
             var request = new UpdateSystemRoleRequest
             {
                 RoleId = systemRoleId,
-                Name = name,
+                Name = name ?? string.Empty,
                 Description = description ?? string.Empty,
                 TwoFactorEnabled = twoFactorEnabled ?? false,
                 TwoFactorType = (AuthServer.Contracts.TwoFactorAuthType)(twoFactorType ?? 0),

@@ -4,6 +4,7 @@ using AuthClient.Models.Auth;
 using AuthClient.Models.Responses;
 using AuthClient.Services.Interfaces;
 using AuthClient.TokenManagement;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -16,7 +17,7 @@ namespace AuthClient.Services.Implementations;
 public class TokenRefreshService : ITokenRefreshService, IHostedService
 {
     private readonly ITokenStorage _tokenStorage;
-    private readonly IAuthenticationService _authenticationService;
+    private readonly IServiceScopeFactory _scopeFactory;
     private readonly AuthClientOptions _options;
     private readonly ILogger<TokenRefreshService> _logger;
     
@@ -31,12 +32,12 @@ public class TokenRefreshService : ITokenRefreshService, IHostedService
 
     public TokenRefreshService(
         ITokenStorage tokenStorage,
-        IAuthenticationService authenticationService,
+        IServiceScopeFactory scopeFactory,
         IOptions<AuthClientOptions> options,
         ILogger<TokenRefreshService> logger)
     {
         _tokenStorage = tokenStorage ?? throw new ArgumentNullException(nameof(tokenStorage));
-        _authenticationService = authenticationService ?? throw new ArgumentNullException(nameof(authenticationService));
+        _scopeFactory = scopeFactory ?? throw new ArgumentNullException(nameof(scopeFactory));
         _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         
@@ -150,7 +151,10 @@ public class TokenRefreshService : ITokenRefreshService, IHostedService
                     _logger.LogDebug("Refresh attempt {Attempt} of {MaxAttempts}", 
                         attempt, _options.TokenRefresh.MaxRefreshAttempts);
 
-                    refreshResult = await _authenticationService.RefreshTokenAsync(
+                    // IAuthenticationService is scoped, so this singleton resolves it in a scope of
+                    // its own for each attempt.
+                    using var scope = _scopeFactory.CreateScope();
+                    refreshResult = await scope.ServiceProvider.GetRequiredService<IAuthenticationService>().RefreshTokenAsync(
                         currentTokens.RefreshToken, cancellationToken);
 
                     if (refreshResult.Success)

@@ -9,6 +9,7 @@ using AutoMapper;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using UserAssignmentType = AuthClient.Models.Organization.UserAssignmentType;
 
 namespace AuthClient.Services.Implementations;
 
@@ -17,12 +18,12 @@ namespace AuthClient.Services.Implementations;
 /// </summary>
 public class UserAssignmentService : IUserAssignmentService
 {
-    private readonly OrganizationService.OrganizationServiceClient _grpcClient;
+    private readonly AuthServer.Contracts.OrganizationService.OrganizationServiceClient _grpcClient;
     private readonly AuthClientOptions _options;
     private readonly ILogger<UserAssignmentService> _logger;
     private readonly IMapper _mapper;
     public UserAssignmentService(
-        OrganizationService.OrganizationServiceClient grpcClient,
+        AuthServer.Contracts.OrganizationService.OrganizationServiceClient grpcClient,
         IOptions<AuthClientOptions> options,
         ILogger<UserAssignmentService> logger,
         IMapper mapper)
@@ -378,6 +379,7 @@ public class UserAssignmentService : IUserAssignmentService
                 UserId = userId,
                 OrganizationId = organizationId ?? string.Empty,
                 AssignmentType = assignmentType.HasValue ? (int)assignmentType.Value : 0,
+                FilterByAssignmentType = assignmentType.HasValue,
                 IncludeInactive = includeInactive,
                 IncludeArchived = includeArchived
             };
@@ -464,6 +466,7 @@ public class UserAssignmentService : IUserAssignmentService
                 OrganizationId = organizationId,
                 DepartmentId = departmentId ?? string.Empty,
                 AssignmentType = assignmentType.HasValue ? (int)assignmentType.Value : 0,
+                FilterByAssignmentType = assignmentType.HasValue,
                 Page = page,
                 PageSize = pageSize,
                 IncludeInactive = includeInactive,

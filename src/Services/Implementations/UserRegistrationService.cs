@@ -502,13 +502,13 @@ public class UserRegistrationService : IUserRegistrationService
         catch (OperationCanceledException)
         {
             _logger.LogWarning("Получение списка пользователей отменено");
-            var result = OperationResult.CreateError("Операция была отменена", "OPERATION_CANCELLED") as UserListResult;
+            var result = UserListResult.CreateError("Операция была отменена", "OPERATION_CANCELLED") as UserListResult;
             return result ?? new UserListResult { Success = false, Message = "Операция была отменена" };
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Неожиданная ошибка при получении списка пользователей");
-            var result = OperationResult.CreateError("Произошла неожиданная ошибка при получении списка пользователей", "UNEXPECTED_ERROR", ex.Message) as UserListResult;
+            var result = UserListResult.CreateError("Произошла неожиданная ошибка при получении списка пользователей", "UNEXPECTED_ERROR", ex.Message) as UserListResult;
             return result ?? new UserListResult { Success = false, Message = "Неожиданная ошибка" };
         }
     }

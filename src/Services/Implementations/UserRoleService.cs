@@ -244,19 +244,19 @@ public class UserRoleService : IUserRoleService
     /// <returns>Результат операции со списком пользователей</returns>
     public async Task<UserListResult> GetUsersByRoleAsync(string systemRoleId, int page = 1, int pageSize = 50, string? organizationId = null, bool includeInactive = false, CancellationToken cancellationToken = default)
     {
-        // Always returns Success false with an empty list and echoes page and pageSize back
-        // unchecked; no request is sent to the server and the remaining parameters are not used.
-        _logger.LogWarning("GetUsersByRoleAsync временно не реализован - необходимо обновить proto-контракт");
+        _logger.LogInformation("Получение пользователей с ролью {SystemRoleId}, organizationId={OrganizationId}, page={Page}, pageSize={PageSize}",
+            systemRoleId, organizationId, page, pageSize);
 
-        return await Task.FromResult(new UserListResult
+        var request = new GetUsersByRoleRequest
         {
-            Success = false,
-            Message = "Метод GetUsersByRoleAsync временно не реализован",
-            Users = new List<Models.Auth.UserInfo>(),
-            TotalCount = 0,
+            RoleId = systemRoleId,
+            OrganizationId = organizationId ?? string.Empty,
+            IncludeInactive = includeInactive,
             Page = page,
             PageSize = pageSize
-        });
+        };
+
+        return await GetUsersByRoleCoreAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -272,18 +272,83 @@ public class UserRoleService : IUserRoleService
     /// <returns>Результат операции со списком пользователей</returns>
     public async Task<UserListResult> GetUsersByServiceRoleAsync(string systemRoleId, string serviceId, int page = 1, int pageSize = 50, string? organizationId = null, bool includeInactive = false, CancellationToken cancellationToken = default)
     {
-        // Same as GetUsersByRoleAsync: no server call, always an unsuccessful empty result.
-        _logger.LogWarning("GetUsersByServiceRoleAsync временно не реализован - необходимо обновить proto-контракт");
+        _logger.LogInformation("Получение пользователей с ролью {SystemRoleId} в сервисе {ServiceId}, organizationId={OrganizationId}, page={Page}, pageSize={PageSize}",
+            systemRoleId, serviceId, organizationId, page, pageSize);
 
-        return await Task.FromResult(new UserListResult
+        var request = new GetUsersByRoleRequest
         {
-            Success = false,
-            Message = "Метод GetUsersByServiceRoleAsync временно не реализован",
-            Users = new List<Models.Auth.UserInfo>(),
-            TotalCount = 0,
+            RoleId = systemRoleId,
+            ServiceId = serviceId,
+            OrganizationId = organizationId ?? string.Empty,
+            IncludeInactive = includeInactive,
             Page = page,
             PageSize = pageSize
-        });
+        };
+
+        return await GetUsersByRoleCoreAsync(request, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Sends GetUsersByRole for both public lookups (an empty ServiceId means any service) and
+    /// maps the reply. As elsewhere in this class, Success = false from the server is returned as
+    /// a result, not thrown.
+    /// </summary>
+    private async Task<UserListResult> GetUsersByRoleCoreAsync(GetUsersByRoleRequest request, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var response = await RetryHelper.ExecuteWithRetryAsync(
+                async () => await _grpcClient.GetUsersByRoleAsync(request,
+                    deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
+                    cancellationToken: cancellationToken),
+                _options.Retry,
+                ShouldRetryGrpcError,
+                cancellationToken).ConfigureAwait(false);
+
+            if (!response.Success)
+            {
+                _logger.LogWarning("Получение пользователей с ролью не удалось: {Message}", response.Message);
+
+                return new UserListResult
+                {
+                    Success = false,
+                    Message = response.Message,
+                    Page = request.Page,
+                    PageSize = request.PageSize
+                };
+            }
+
+            var users = response.Users.Select(u => new Models.Auth.UserInfo
+            {
+                Id = u.Id,
+                Username = u.Username,
+                Email = u.Email,
+                IsActive = u.IsActive
+            }).ToList();
+
+            _logger.LogInformation("Получено {Count} пользователей с ролью {RoleId} из {TotalCount}",
+                users.Count, request.RoleId, response.TotalCount);
+
+            return new UserListResult
+            {
+                Success = true,
+                Message = response.Message,
+                Users = users,
+                TotalCount = response.TotalCount,
+                Page = request.Page,
+                PageSize = request.PageSize
+            };
+        }
+        catch (RpcException ex)
+        {
+            _logger.LogError(ex, "gRPC ошибка при получении пользователей с ролью");
+            throw MapRpcException(ex);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Неожиданная ошибка при получении пользователей с ролью");
+            throw new AuthClientException("Ошибка получения пользователей с ролью", ex);
+        }
     }
 
     /// <summary>

@@ -13,14 +13,14 @@ public interface IServiceToServiceAuthenticationService
     /// This token represents the calling service's identity and permissions.
     /// </summary>
     /// <param name="cancellationToken">Cancellation token</param>
-    /// <returns>Service JWT token to be passed in Authorization header</returns>
+    /// <returns>Service JWT token to be passed in the X-Service-Token header</returns>
     Task<string> GetServiceTokenAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Validates if the calling service has access to call the target service.
-    /// Uses x-access-token header (ClientCredentials token) for validation.
+    /// Uses the X-Service-Token header (ClientCredentials token) for validation.
     /// </summary>
-    /// <param name="callingServiceToken">ClientCredentials token of calling service (from x-access-token header)</param>
+    /// <param name="callingServiceToken">ClientCredentials token of calling service (from X-Service-Token header)</param>
     /// <param name="targetServiceId">ID of the service being called</param>
     /// <param name="requestId">Request ID for logging and correlation</param>
     /// <param name="cancellationToken">Cancellation token</param>

@@ -1,0 +1,22 @@
+using AuthClient.Models.ServiceModule;
+using AuthServer.Contracts;
+using AutoMapper;
+
+namespace AuthClient.Mapping.Profiles;
+
+/// <summary>
+/// Профиль маппинга модулей сервиса и их связей
+/// </summary>
+public class ServiceModuleMappingProfile : Profile
+{
+    /// <summary>
+    /// Members map by name; the module's load_order is the client's DefaultDisplayOrder.
+    /// </summary>
+    public ServiceModuleMappingProfile()
+    {
+        CreateMap<ServiceModuleDto, ServiceModuleInfo>()
+            .ForMember(dest => dest.DefaultDisplayOrder, opt => opt.MapFrom(src => src.LoadOrder));
+
+        CreateMap<ServiceModuleLinkDto, ServiceModuleLink>();
+    }
+}
