@@ -34,6 +34,6 @@ public class AddAuthClientTests
         Assert.NotNull(scope.ServiceProvider.GetRequiredService<AuthServer.Contracts.AuthService.AuthServiceClient>());
         Assert.NotNull(scope.ServiceProvider.GetRequiredService<AuthServer.Contracts.RoleService.RoleServiceClient>());
         // The refresh service the program resolves is the one the host starts.
-        Assert.Contains(provider.GetRequiredService<ITokenRefreshService>(), provider.GetServices<IHostedService>());
+        Assert.Contains((IHostedService)provider.GetRequiredService<ITokenRefreshService>(), provider.GetServices<IHostedService>());
     }
 }
