@@ -452,8 +452,8 @@ public class SystemRoleService : ISystemRoleService
     }
 
     /// <summary>
-    /// page and pageSize are not sent to the server: the request is empty, so the server returns
-    /// its full list and these values are only echoed into the result.
+    /// page (1-based) and pageSize are sent to the server, which returns that page; TotalCount
+    /// counts all system roles.
     /// </summary>
     public async Task<RolesListResult> ListSystemRolesAsync(
         int page = 1,
@@ -464,7 +464,11 @@ public class SystemRoleService : ISystemRoleService
         {
             _logger.LogInformation("Получение списка системных ролей");
 
-            var request = new GetAllSystemRolesRequest();
+            var request = new GetAllSystemRolesRequest
+            {
+                Page = page,
+                PageSize = pageSize
+            };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.GetAllSystemRolesAsync(
