@@ -1,5 +1,4 @@
 using AuthClient.Services.Interfaces;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AuthClient.Tests;
 
@@ -61,8 +60,7 @@ public class CounterpartyContactTests : IClassFixture<StandInServer>
         var migrateable = (await contacts.GetMigrateableContactsAsync()).Contacts.Select(c => c.Id).ToList();
         Assert.DoesNotContain(ivan.Id, migrateable);
         Assert.Contains(oleg.Id, migrateable);
-        // The lead switches this to IPersonService.GetPersonAsync after the merge.
-        var person = _server.App.Services.GetRequiredService<AuthServer.Store>().Persons[personId];
+        var person = (await StandInServer.Get<IPersonService>(provider).GetPersonAsync(personId)).Person!;
         Assert.Equal(("Ivan", "Petrov"), (person.FirstName, person.LastName));
     }
 }

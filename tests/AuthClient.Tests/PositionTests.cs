@@ -31,6 +31,12 @@ public class PositionTests : IClassFixture<StandInServer>
         Assert.Equal(2, (await positions.GetPositionsByCategoryAsync("IT")).Positions.Count);
         Assert.Equal(new[] { "ACC", "DEV" }, (await positions.GetPositionsByLevelAsync(2)).Positions.Select(p => p.Code).OrderBy(c => c));
 
+        // The organization filter goes through the position's department.
+        var organization = (await StandInServer.Get<IOrganizationService>(provider).CreateOrganizationAsync("POS-ORG", "Org", "")).Organization!;
+        var department = (await StandInServer.Get<IDepartmentService>(provider).CreateDepartmentAsync(organization.Id, "POS-DEP", "Dep", "")).Department!;
+        await positions.CreatePositionAsync("Architect", "Architect", "ARCH", departmentId: department.Id);
+        Assert.Equal("ARCH", Assert.Single((await positions.ListPositionsAsync(organizationId: organization.Id)).Positions).Code);
+
         Assert.True((await positions.DeletePositionAsync(dev.Position.Id)).Success);
         Assert.False((await positions.GetPositionAsync(dev.Position.Id)).Success);
         Assert.False((await positions.GetEmployeeCountAsync(dev.Position.Id)).Success);

@@ -79,9 +79,9 @@ public class PositionServiceImpl : PositionService.PositionServiceBase
 
     public override Task<ListPositionsResponse> ListPositions(ListPositionsRequest request, ServerCallContext context)
     {
-        // organization_id is not applied: positions carry only a department_id, and this part of the
-        // stand-in keeps no departments to tell a department's organization.
+        // Positions carry a department_id; the department tells the organization.
         var matches = Ordered(_store.Positions.Values
+            .Where(p => request.OrganizationId == "" || _store.Departments.TryGetValue(p.DepartmentId, out var d) && d.OrganizationId == request.OrganizationId)
             .Where(p => request.Category == "" || p.Category == request.Category)
             .Where(p => request.Level == 0 || p.Level == request.Level));
         var response = new ListPositionsResponse { TotalCount = matches.Count, Page = request.Page, PageSize = request.PageSize };
