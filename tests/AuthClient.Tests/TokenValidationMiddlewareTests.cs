@@ -47,10 +47,19 @@ public class TokenValidationMiddlewareTests : IClassFixture<StandInServer>
         return (app, new HttpClient { BaseAddress = new Uri(url) });
     }
 
+    /// <summary>
+    /// Registers a user holding the role "editor" with the permission "doc.edit" for test-service,
+    /// and signs them in there.
+    /// </summary>
     private async Task<(string UserId, string Token)> SignIn(string username)
     {
         using var provider = _server.CreateClient();
         var user = await StandInServer.Get<IUserRegistrationService>(provider).RegisterUserAsync(username, $"{username}@example.com", "Secret#123");
+        var role = (await StandInServer.Get<IRoleService>(provider).CreateRoleAsync("editor", "", "test-service")).Role!;
+        var permissions = StandInServer.Get<IPermissionService>(provider);
+        var edit = (await permissions.CreatePermissionAsync($"doc.edit.{username}", "Edit", "", "test-service")).Permission!;
+        await permissions.AssignPermissionToRoleAsync(role.Id, edit.Id);
+        await StandInServer.Get<IUserRoleService>(provider).AssignRoleToUserAsync(user.User!.Id, role.Id, "test-service");
         var login = await StandInServer.Get<IAuthenticationService>(provider).LoginAsync(username, "Secret#123", "test-service");
         Assert.True(login.Success, login.Message);
         return (user.User!.Id, login.Tokens!.AccessToken);
@@ -76,6 +85,8 @@ public class TokenValidationMiddlewareTests : IClassFixture<StandInServer>
         var caller = await http.GetFromJsonAsync<Caller>("/me");
 
         Assert.Equal(userId, caller!.UserId);
+        Assert.Equal(new[] { "editor" }, caller.Roles);
+        Assert.Equal(new[] { "doc.edit.web-caller" }, caller.Permissions);
         Assert.True(caller.Authenticated);
     }
 
