@@ -89,8 +89,10 @@ public class AuthenticationService : IAuthenticationService
                 TwoFactorSessionId = response.TwoFactorStatus?.SessionId
             };
 
-            // Сохраняем токены
-            await _tokenStorage.SaveTokensAsync(tokens, cancellationToken).ConfigureAwait(false);
+            // Сохраняем токены. A sign-in that waits for a second factor carries no tokens yet (an
+            // encrypting storage refuses an empty token); CompleteTwoFactorAuthAsync saves them.
+            if (!string.IsNullOrEmpty(tokens.AccessToken))
+                await _tokenStorage.SaveTokensAsync(tokens, cancellationToken).ConfigureAwait(false);
 
             // Tokens appear in the log only in masked form.
             _logger.LogInformation("Login successful for user: {Username}, userId: {UserId}, accessToken: {AccessToken}, refreshToken: {RefreshToken}, twoFactorStatus: {TwoFactorStatus}",

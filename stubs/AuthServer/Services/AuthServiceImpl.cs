@@ -24,6 +24,24 @@ public partial class AuthServiceImpl : AuthService.AuthServiceBase
             return Task.FromResult(new AuthResponse { Success = false, Message = "Invalid username or password" });
         }
 
+        // A user flagged for two-factor sign-in gets a session and no tokens yet; the code goes to
+        // the user out of band and CompleteTwoFactorAuth finishes the sign-in with it.
+        if (_store.TwoFactorUsers.ContainsKey(user.Id))
+        {
+            var sessionId = Store.NewId();
+            _store.TwoFactorSessions[sessionId] = new TwoFactorSession(
+                user.Id, request.ServiceId, request.OrganizationId, Random.Shared.Next(0, 1_000_000).ToString("D6"));
+            return Task.FromResult(new AuthResponse
+            {
+                Success = true,
+                Message = "Two-factor authentication required",
+                UserId = user.Id,
+                ServiceId = request.ServiceId,
+                OrganizationId = request.OrganizationId,
+                TwoFactorStatus = new TwoFactorStatus { Required = true, SessionId = sessionId }
+            });
+        }
+
         return Task.FromResult(IssueTokens(user.Id, user.Username, request.ServiceId, request.OrganizationId, isService: false));
     }
 
