@@ -39,4 +39,34 @@ public class ServiceModuleLink
     /// Включена ли связь
     /// </summary>
     public bool IsEnabled { get; set; }
+
+    /// <summary>
+    /// Порядок отображения модуля в сервисе
+    /// </summary>
+    public int DisplayOrder { get; set; }
+
+    /// <summary>
+    /// Собственное название модуля в сервисе
+    /// </summary>
+    public string CustomName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Ограничения связи
+    /// </summary>
+    public string Constraints { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Требуется ли дополнительное разрешение
+    /// </summary>
+    public bool RequiresExtraPermission { get; set; }
+
+    /// <summary>
+    /// Дата начала действия (null - без ограничения)
+    /// </summary>
+    public DateTime? StartDate { get; set; }
+
+    /// <summary>
+    /// Дата окончания действия (null - без ограничения)
+    /// </summary>
+    public DateTime? EndDate { get; set; }
 }

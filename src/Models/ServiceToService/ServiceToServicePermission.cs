@@ -26,6 +26,11 @@ public class ServiceToServicePermission
     public string PermissionCode { get; set; } = string.Empty;
 
     /// <summary>
+    /// Описание разрешения
+    /// </summary>
+    public string Description { get; set; } = string.Empty;
+
+    /// <summary>
     /// Дата истечения (null - бессрочно)
     /// </summary>
     public DateTime? ExpirationDate { get; set; }

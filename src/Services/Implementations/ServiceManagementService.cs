@@ -873,13 +873,13 @@ public class ServiceManagementService : IServiceManagementService
                 "Предоставление S2S разрешения: {SourceServiceId} -> {TargetServiceId}, permission: {PermissionCode}",
                 sourceServiceId, targetServiceId, permissionCode);
 
-            // Description is accepted as a parameter but is not placed on the request.
             var request = new GrantServiceToServicePermissionRequest
             {
                 SourceServiceId = sourceServiceId,
                 TargetServiceId = targetServiceId,
                 PermissionId = permissionCode,
-                ExpirationDate = expiryDate.HasValue ? new DateTimeOffset(expiryDate.Value).ToUnixTimeSeconds() : 0
+                ExpirationDate = expiryDate.HasValue ? new DateTimeOffset(expiryDate.Value).ToUnixTimeSeconds() : 0,
+                Description = description ?? string.Empty
             };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
@@ -1002,18 +1002,18 @@ public class ServiceManagementService : IServiceManagementService
     {
         try
         {
-            // Page is logged, but it does not reach the server in this method.
             _logger.LogInformation(
                 "Получение списка S2S разрешений: source={SourceServiceId}, target={TargetServiceId}, page={Page}",
                 sourceServiceId, targetServiceId, page);
 
-            // Page and pageSize are not placed on this request. Null filters are sent as empty
-            // strings, and OnlyActive is always true here.
+            // Null filters are sent as empty strings, and OnlyActive is always true here.
             var request = new ListServiceToServicePermissionsRequest
             {
                 SourceServiceId = sourceServiceId ?? string.Empty,
                 TargetServiceId = targetServiceId ?? string.Empty,
-                OnlyActive = true
+                OnlyActive = true,
+                Page = page,
+                PageSize = pageSize
             };
 
             var response = await RetryHelper.ExecuteWithRetryAsync(

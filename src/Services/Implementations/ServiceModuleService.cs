@@ -1,6 +1,7 @@
 using AutoMapper;
 using AuthClient.Configuration;
 using AuthClient.Exceptions;
+using AuthClient.Extensions;
 using AuthClient.Helpers;
 using AuthClient.Models.Requests;
 using AuthClient.Models.Responses;
@@ -731,16 +732,22 @@ namespace AuthClient.Services.Implementations
                 _logger.LogInformation("Привязка модуля {ModuleId} к сервису {ServiceId}", serviceModuleId, serviceId);
 
                 // The module id is sent as SourceModuleId and the service id as TargetModuleId.
-                // LinkType is always the fixed value "service_module_link". Of the optional
-                // arguments, only customDescription and configuration are placed in the request.
-                // Nulls become empty strings.
+                // LinkType is always the fixed value "service_module_link". Nulls become empty
+                // strings, and a null start or end date is sent as 0.
                 var request = new CreateServiceModuleLinkRequest
                 {
                     SourceModuleId = serviceModuleId,
                     TargetModuleId = serviceId,
                     LinkType = "service_module_link",
                     Description = customDescription ?? string.Empty,
-                    Parameters = configuration ?? string.Empty
+                    Parameters = configuration ?? string.Empty,
+                    DisplayOrder = displayOrder,
+                    IsEnabled = isEnabled,
+                    CustomName = customName ?? string.Empty,
+                    Constraints = constraints ?? string.Empty,
+                    RequiresExtraPermission = requiresExtraPermission,
+                    StartDate = startDate.ToUnixTimestamp(),
+                    EndDate = endDate.ToUnixTimestamp()
                 };
 
                 var response = await RetryHelper.ExecuteWithRetryAsync(

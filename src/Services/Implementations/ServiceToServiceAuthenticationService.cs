@@ -191,7 +191,7 @@ public class ServiceToServiceAuthenticationService : IServiceToServiceAuthentica
             return new Models.Responses.ServiceAccessValidationResult
             {
                 Success = response.IsAuthorized,
-                ServiceId = response.SourceServiceId,
+                ServiceId = targetServiceId,
                 SourceServiceId = response.SourceServiceId,
                 SourceServiceName = response.SourceServiceName,
                 Permissions = response.Permissions.ToList(),
