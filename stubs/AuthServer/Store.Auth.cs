@@ -82,11 +82,6 @@ public partial class Store
 {
     private long _registrationSequence;
 
-    /// <summary>
-    /// Users whose sign-in asks for a second factor. No client call sets this (see the tests).
-    /// </summary>
-    public ConcurrentDictionary<string, bool> TwoFactorUsers { get; } = new();
-
     /// <summary>Open two-factor sessions by session id.</summary>
     public ConcurrentDictionary<string, TwoFactorSession> TwoFactorSessions { get; } = new();
 

@@ -3,8 +3,6 @@ using AuthClient.Models.TwoFactor;
 using AuthClient.Services.Interfaces;
 using AuthClient.TokenManagement;
 using AuthServer;
-using PermissionDto = AuthServer.Contracts.PermissionDto;
-using RoleDto = AuthServer.Contracts.RoleDto;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AuthClient.Tests;
@@ -55,12 +53,12 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     {
         using var provider = _server.CreateClient();
         var userId = await RegisterAsync(provider, "bob");
-        // No client call flags a user for a second factor (the library has no such setting), so
-        // the test flags the user in the stand-in's state.
-        ServerStore.TwoFactorUsers[userId] = true;
+        var organization = (await StandInServer.Get<IOrganizationService>(provider).CreateOrganizationAsync(
+            "TFA-ORG", "Second factor", "", twoFactorEnabled: true, twoFactorType: Models.Common.TwoFactorAuthType.Always)).Organization!;
         var auth = StandInServer.Get<IAuthenticationService>(provider);
 
-        var login = await auth.LoginAsync("bob", Password, "test-service");
+        Assert.Equal(TwoFactorStatus.NotRequired, (await auth.LoginAsync("bob", Password, "test-service")).Tokens!.TwoFactorStatus);
+        var login = await auth.LoginAsync("bob", Password, "test-service", organization.Id);
         Assert.True(login.Success, login.Message);
         Assert.Equal(TwoFactorStatus.Required, login.Tokens!.TwoFactorStatus);
         Assert.Equal("", login.Tokens.AccessToken);
@@ -157,30 +155,27 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     {
         using var provider = _server.CreateClient();
         var userId = await RegisterAsync(provider, "grace");
-        // Roles and permissions come from the role services, which other areas' stand-ins serve;
-        // the test puts one role with one permission into the shared store.
-        var role = new RoleDto { Id = Store.NewId(), Name = "editor", ServiceId = "test-service", IsActive = true };
-        var permission = new PermissionDto { Id = Store.NewId(), Code = "docs.edit", ServiceId = "test-service" };
-        ServerStore.Roles[role.Id] = role;
-        ServerStore.Permissions[permission.Id] = permission;
-        ServerStore.RolePermissions[(role.Id, permission.Id)] = true;
-        ServerStore.UserRoles[new UserRole(userId, role.Id, "test-service", "")] = true;
-        var login = await StandInServer.Get<IAuthenticationService>(provider).LoginAsync("grace", Password, "test-service");
+        var service = (await StandInServer.Get<IServiceManagementService>(provider).RegisterServiceAsync("docs-service", "Docs", "")).Service!;
+        var role = (await StandInServer.Get<IRoleService>(provider).CreateRoleAsync("editor", "", service.Id)).Role!;
+        var permissions = StandInServer.Get<IPermissionService>(provider);
+        await permissions.AssignPermissionToRoleAsync(role.Id, (await permissions.CreatePermissionAsync("docs.edit", "Edit", "", service.Id)).Permission!.Id);
+        await StandInServer.Get<IUserRoleService>(provider).AssignRoleToUserAsync(userId, role.Id, service.Id);
+        var login = await StandInServer.Get<IAuthenticationService>(provider).LoginAsync("grace", Password, service.Id);
         var validation = StandInServer.Get<ITokenValidationService>(provider);
 
-        var valid = await validation.ValidateTokenAsync(login.Tokens!.AccessToken, "test-service");
+        var valid = await validation.ValidateTokenAsync(login.Tokens!.AccessToken, service.Id);
         Assert.True(valid.IsValid);
         Assert.Equal(userId, valid.UserId);
         Assert.Contains("docs.edit", valid.Permissions);
         Assert.Contains("editor", valid.Roles);
         Assert.False((await validation.ValidateTokenAsync(login.Tokens.AccessToken, "other-service")).IsValid);
-        Assert.False((await validation.ValidateTokenAsync("not-a-token", "test-service")).IsValid);
+        Assert.False((await validation.ValidateTokenAsync("not-a-token", service.Id)).IsValid);
 
-        Assert.True((await validation.CheckPermissionAsync(userId, "test-service", "docs.edit")).HasPermission);
-        var denied = await validation.CheckPermissionAsync(userId, "test-service", "docs.delete");
-        Assert.True(denied.Success);
-        Assert.False(denied.HasPermission);
-        var unknown = await validation.CheckPermissionAsync("no-such-user", "test-service", "docs.edit");
+        var available = Assert.Single((await validation.GetUserAvailableServicesAsync(userId)).Services);
+        Assert.Equal("docs-service", available.ServiceCode);
+        Assert.Equal(new[] { "editor" }, available.Roles);
+
+        var unknown = await validation.CheckPermissionAsync("no-such-user", service.Id, "docs.edit");
         Assert.False(unknown.Success);
         Assert.Equal("PERMISSION_CHECK_FAILED", unknown.ErrorCode);
     }

@@ -66,7 +66,7 @@ public class ServiceManagementTests : IClassFixture<StandInServer>
         using var provider = _server.CreateClient();
         var management = StandInServer.Get<IServiceManagementService>(provider);
         var service = (await management.RegisterServiceAsync($"docs-{Guid.NewGuid():N}", "Docs", "")).Service!;
-        var permissionId = SeedPermission(_server, "docs.read");
+        var permissionId = await CreatePermission(provider, "docs.read");
 
         Assert.False((await management.AssignPermissionToServiceAsync(service.Id, "no-such-permission")).Success);
         Assert.True((await management.AssignPermissionToServiceAsync(service.Id, permissionId)).Success);
@@ -87,7 +87,7 @@ public class ServiceManagementTests : IClassFixture<StandInServer>
         var management = StandInServer.Get<IServiceManagementService>(provider);
         var auth = StandInServer.Get<IAuthenticationService>(provider);
         var service = (await management.RegisterServiceAsync($"files-{Guid.NewGuid():N}", "Files", "")).Service!;
-        await management.AssignPermissionToServiceAsync(service.Id, SeedPermission(_server, "files.read"));
+        await management.AssignPermissionToServiceAsync(service.Id, await CreatePermission(provider, "files.read"));
 
         var result = await auth.ValidateServiceAccessBatchAsync(service.Id, new List<string> { "files.read", "files.write" });
         Assert.False(result.HasAllAccess);
@@ -152,9 +152,8 @@ public class ServiceManagementTests : IClassFixture<StandInServer>
     }
 
     [Fact]
-    public async Task Access_reads_deny_a_user_without_a_role_in_the_service()
+    public async Task Access_reads_follow_the_users_roles_in_the_service()
     {
-        // Role assignments come from the roles area; this branch can only set up a user without one.
         using var provider = _server.CreateClient();
         var management = StandInServer.Get<IServiceManagementService>(provider);
         var service = (await management.RegisterServiceAsync($"hr-{Guid.NewGuid():N}", "HR", "")).Service!;
@@ -167,6 +166,13 @@ public class ServiceManagementTests : IClassFixture<StandInServer>
         Assert.False(string.IsNullOrEmpty(check.DenialReason));
         Assert.Empty((await management.GetServiceAccessibleUsersAsync(service.Id)).Users);
         Assert.Empty((await management.GetUserServicesAsync(user.Id)).Services);
+
+        var role = (await StandInServer.Get<IRoleService>(provider).CreateRoleAsync("recruiter", "", service.Id)).Role!;
+        await StandInServer.Get<IUserRoleService>(provider).AssignRoleToUserAsync(user.Id, role.Id, service.Id);
+        Assert.True((await management.CheckUserAccessToServiceAsync(service.Id, user.Id)).HasAccess);
+        var accessible = Assert.Single((await management.GetServiceAccessibleUsersAsync(service.Id)).Users);
+        Assert.Equal((user.Id, "recruiter"), (accessible.UserId, Assert.Single(accessible.Roles).Name));
+        Assert.Equal(service.Id, Assert.Single((await management.GetUserServicesAsync(user.Id)).Services).ServiceId);
     }
 
     [Fact]
@@ -196,16 +202,8 @@ public class ServiceManagementTests : IClassFixture<StandInServer>
         Assert.False((await access.GetUserServicesAsync("no-such-user")).Success);
     }
 
-    /// <summary>
-    /// Adds a catalogue permission to the stand-in's store. Permissions are created by the roles
-    /// area's RoleService, which this branch's stand-in does not serve, so no client call here can.
-    /// </summary>
-    internal static string SeedPermission(StandInServer server, string code)
-    {
-        var permission = new AuthServer.Contracts.PermissionDto { Id = AuthServer.Store.NewId(), Code = code, Name = code };
-        server.App.Services.GetRequiredService<AuthServer.Store>().Permissions[permission.Id] = permission;
-        return permission.Id;
-    }
+    private static async Task<string> CreatePermission(ServiceProvider provider, string code) =>
+        (await StandInServer.Get<IPermissionService>(provider).CreatePermissionAsync(code, code, "", "catalogue")).Permission!.Id;
 }
 
 /// <summary>

@@ -75,6 +75,20 @@ public class TokenManagementTests : IClassFixture<StandInServer>
     }
 
     [Fact]
+    public async Task A_services_own_tokens_are_listed_and_revoked()
+    {
+        using var admin = _server.CreateClient();
+        var (service, credentials) = await RegisteredService.CreateAsync(admin, "reports");
+        using var asService = _server.CreateClient(options => RegisteredService.SignInAs(options, service, credentials));
+        await StandInServer.Get<IServiceToServiceAuthenticationService>(asService).GetServiceTokenAsync();
+        var tokens = StandInServer.Get<ITokenManagementService>(admin);
+
+        Assert.Equal(service.Id, Assert.Single((await tokens.GetServiceActiveTokensAsync(service.Id)).Tokens).ServiceId);
+        Assert.Equal(1, (await tokens.RevokeServiceTokensAsync(service.Id, "rotated")).RevokedCount);
+        Assert.Equal(0, (await tokens.GetServiceActiveTokensAsync(service.Id)).TotalCount);
+    }
+
+    [Fact]
     public async Task Cleanup_counts_on_a_dry_run_and_deletes_otherwise()
     {
         using var provider = _server.CreateClient();

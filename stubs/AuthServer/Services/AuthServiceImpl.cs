@@ -24,9 +24,10 @@ public partial class AuthServiceImpl : AuthService.AuthServiceBase
             return Task.FromResult(new AuthResponse { Success = false, Message = "Invalid username or password" });
         }
 
-        // A user flagged for two-factor sign-in gets a session and no tokens yet; the code goes to
-        // the user out of band and CompleteTwoFactorAuth finishes the sign-in with it.
-        if (_store.TwoFactorUsers.ContainsKey(user.Id))
+        // A sign-in to an organization created with two-factor authentication on gets a session and
+        // no tokens yet; the code goes to the user out of band and CompleteTwoFactorAuth finishes
+        // the sign-in with it.
+        if (_store.OrganizationTwoFactors.TryGetValue(request.OrganizationId, out var twoFactor) && twoFactor.Enabled)
         {
             var sessionId = Store.NewId();
             _store.TwoFactorSessions[sessionId] = new TwoFactorSession(
