@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 
 namespace AuthClient.Tests;
@@ -121,5 +122,45 @@ public class TokenValidationMiddlewareTests : IClassFixture<StandInServer>
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync($"/me?access_token={token}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await queryHttp.GetAsync($"/me?access_token={token}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task UseAuthClient_passes_a_granted_services_call_and_refuses_one_without_a_token()
+    {
+        using var admin = _server.CreateClient();
+        var (caller, credentials) = await RegisteredService.CreateAsync(admin, "web-caller");
+        var target = (await StandInServer.Get<IServiceManagementService>(admin).RegisterServiceAsync($"web-target-{Guid.NewGuid():N}", "Target", "")).Service!;
+        await StandInServer.Get<IServiceManagementService>(admin).GrantServiceToServicePermissionAsync(caller.Id, target.Id, "orders.read");
+
+        // The called service: a web program that checks incoming service tokens.
+        var url = $"http://localhost:{StandInServer.FreePort()}";
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls(url);
+        builder.Services.AddAuthClient(options =>
+        {
+            options.ServerUrl = _server.Url;
+            options.ServiceId = target.Id;
+            options.TokenStorage.EncryptionKey = "test-encryption-key-0123456789abcdef";
+        });
+        await using var app = builder.Build();
+        app.UseAuthClient();
+        app.MapGet("/orders", () => "orders");
+        await app.StartAsync();
+
+        // The calling service: its IHttpClientFactory clients carry its service token.
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddAuthClient(options =>
+        {
+            options.ServerUrl = _server.Url;
+            options.TokenStorage.EncryptionKey = "test-encryption-key-0123456789abcdef";
+            RegisteredService.SignInAs(options, caller, credentials);
+        });
+        services.AddHttpClient("target", client => client.BaseAddress = new Uri(url));
+        using var callerProvider = services.BuildServiceProvider();
+
+        var granted = await callerProvider.GetRequiredService<IHttpClientFactory>().CreateClient("target").GetAsync("/orders");
+        Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await new HttpClient { BaseAddress = new Uri(url) }.GetAsync("/orders")).StatusCode);
     }
 }
