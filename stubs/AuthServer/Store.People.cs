@@ -18,10 +18,4 @@ public partial class Store
 
     /// <summary>Work teams by id (WorkTeamService); derived fields are filled when a team is read.</summary>
     public ConcurrentDictionary<string, WorkTeamDto> WorkTeams { get; } = new();
-
-    /// <summary>
-    /// One page of a list: page is 1-based (below 1 counts as 1); a page size of 0 or less gives all.
-    /// </summary>
-    public static List<T> PeoplePage<T>(IEnumerable<T> items, int page, int pageSize) =>
-        pageSize <= 0 ? items.ToList() : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize).ToList();
 }

@@ -107,8 +107,4 @@ public static class RolePaging
     /// <summary>Roles in creation order (create date, then id, so that pages are stable).</summary>
     public static IEnumerable<RoleDto> InCreationOrder(this IEnumerable<RoleDto> roles) =>
         roles.OrderBy(r => r.CreateDate).ThenBy(r => r.Id, StringComparer.Ordinal);
-
-    /// <summary>Page <paramref name="page"/> (1-based) of <paramref name="pageSize"/> items; a page size of 0 or less gives all.</summary>
-    public static List<T> Page<T>(IEnumerable<T> items, int page, int pageSize) =>
-        pageSize <= 0 ? items.ToList() : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize).ToList();
 }

@@ -72,6 +72,12 @@ public partial class Store
     /// <summary>Registered services by id (ServiceManagementService).</summary>
     public ConcurrentDictionary<string, ServiceDto> Services { get; } = new();
 
+    /// <summary>
+    /// One page of a list: page is 1-based (below 1 counts as 1); a page size of 0 or less gives all.
+    /// </summary>
+    public static IEnumerable<T> Page<T>(IEnumerable<T> items, int page, int pageSize) =>
+        pageSize <= 0 ? items : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize);
+
     public UserDto? FindUserByName(string username) =>
         Users.Values.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase));
 

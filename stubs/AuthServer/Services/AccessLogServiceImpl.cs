@@ -171,7 +171,7 @@ public class AccessLogServiceImpl : AccessLogService.AccessLogServiceBase
     {
         var all = entries.ToList();
         var response = new AccessLogsResponse { TotalCount = all.Count };
-        response.Logs.AddRange(pageSize > 0 ? all.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize) : all);
+        response.Logs.AddRange(Store.Page(all, page, pageSize));
         return response;
     }
 

@@ -97,9 +97,7 @@ public class CounterpartyContactServiceImpl : CounterpartyContactService.Counter
             (string.IsNullOrEmpty(request.CounterpartyId) || c.CounterpartyId == request.CounterpartyId)
             && (string.IsNullOrEmpty(request.OrganizationId) || c.OrganizationId == request.OrganizationId));
         var response = new CounterpartyContactsListResponse { TotalCount = all.Count, Page = request.Page, PageSize = request.PageSize };
-        response.Contacts.AddRange(request.PageSize > 0
-            ? all.Skip((Math.Max(request.Page, 1) - 1) * request.PageSize).Take(request.PageSize)
-            : all);
+        response.Contacts.AddRange(Store.Page(all, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

@@ -179,7 +179,7 @@ public class CounterpartyServiceImpl : CounterpartyService.CounterpartyServiceBa
     {
         var all = matches.OrderBy(c => c.CreateDate).ThenBy(c => c.Name).ToList();
         var response = new CounterpartiesListResponse { TotalCount = all.Count };
-        response.Counterparties.AddRange(pageSize > 0 ? all.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize) : all);
+        response.Counterparties.AddRange(Store.Page(all, page, pageSize));
         return response;
     }
 

@@ -160,7 +160,7 @@ public class DepartmentServiceImpl : DepartmentService.DepartmentServiceBase
             .OrderBy(d => d.DisplayOrder).ThenBy(d => d.Name)
             .ToList();
         var response = new ListDepartmentsResponse { Success = true, Message = "Departments listed", TotalCount = matches.Count };
-        response.Departments.AddRange(OrganizationServiceImpl.Page(matches, request.Page, request.PageSize).Select(d => d.Clone()));
+        response.Departments.AddRange(Store.Page(matches, request.Page, request.PageSize).Select(d => d.Clone()));
         return Task.FromResult(response);
     }
 
@@ -257,7 +257,7 @@ public class DepartmentServiceImpl : DepartmentService.DepartmentServiceBase
             .OrderBy(u => u.Username).ThenBy(u => u.PositionTitle)
             .ToList();
         var response = new GetDepartmentUsersResponse { Success = true, Message = "Department users listed", TotalCount = users.Count };
-        response.Users.AddRange(OrganizationServiceImpl.Page(users, request.Page, request.PageSize));
+        response.Users.AddRange(Store.Page(users, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

@@ -90,7 +90,7 @@ public class EmployeeServiceImpl : EmployeeService.EmployeeServiceBase
     {
         var matches = Matching(request.OrganizationId, request.DepartmentId, request.IncludeTerminated);
         var response = new ListEmployeesResponse { TotalCount = matches.Count };
-        response.Employees.AddRange(Store.PeoplePage(matches, request.Page, request.PageSize));
+        response.Employees.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

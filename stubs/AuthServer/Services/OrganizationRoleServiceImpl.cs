@@ -78,7 +78,7 @@ public class OrganizationRoleServiceImpl : OrganizationRoleService.OrganizationR
                 && (request.OrganizationId == "" || d.OrganizationId == "" || d.OrganizationId == request.OrganizationId))
             .InCreationOrder().ToList();
         var response = new GetOrganizationRolesResponse { TotalCount = matches.Count };
-        response.Roles.AddRange(RolePaging.Page(matches, request.Page, request.PageSize));
+        response.Roles.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 }

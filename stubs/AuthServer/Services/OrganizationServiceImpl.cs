@@ -142,7 +142,7 @@ public class OrganizationServiceImpl : OrganizationService.OrganizationServiceBa
             .OrderBy(o => o.Name).ThenBy(o => o.Code)
             .ToList();
         var response = new ListOrganizationsResponse { Success = true, Message = "Organizations listed", TotalCount = matches.Count };
-        response.Organizations.AddRange(Page(matches, request.Page, request.PageSize).Select(o => o.Clone()));
+        response.Organizations.AddRange(Store.Page(matches, request.Page, request.PageSize).Select(o => o.Clone()));
         return Task.FromResult(response);
     }
 
@@ -207,7 +207,7 @@ public class OrganizationServiceImpl : OrganizationService.OrganizationServiceBa
             .OrderBy(u => u.Username)
             .ToList();
         var response = new GetOrganizationUsersResponse { Success = true, Message = "Organization users listed", TotalCount = users.Count };
-        response.Users.AddRange(Page(users, request.Page, request.PageSize).Select(u => new OrganizationUserDto
+        response.Users.AddRange(Store.Page(users, request.Page, request.PageSize).Select(u => new OrganizationUserDto
         {
             UserId = u.Id,
             Username = u.Username,
@@ -339,7 +339,7 @@ public class OrganizationServiceImpl : OrganizationService.OrganizationServiceBa
             "", request.DepartmentId, request.FilterByAssignmentType, request.AssignmentType,
             request.IncludeInactive, request.IncludeArchived);
         var response = new GetOrganizationAssignmentsResponse { Success = true, Message = "Assignments listed", TotalCount = matches.Count };
-        response.Assignments.AddRange(Page(matches, request.Page, request.PageSize).Select(a => a.Clone()));
+        response.Assignments.AddRange(Store.Page(matches, request.Page, request.PageSize).Select(a => a.Clone()));
         return Task.FromResult(response);
     }
 
@@ -392,8 +392,4 @@ public class OrganizationServiceImpl : OrganizationService.OrganizationServiceBa
             .Where(a => includeArchived || !a.IsArchived)
             .OrderBy(a => a.CreateDate).ThenBy(a => a.PositionTitle).ThenBy(a => a.Id)
             .ToList();
-
-    /// <summary>The 1-based page of the list; a page size of 0 or less means everything.</summary>
-    internal static IEnumerable<T> Page<T>(List<T> items, int page, int pageSize) =>
-        pageSize <= 0 ? items : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize);
 }

@@ -81,7 +81,7 @@ public class PersonServiceImpl : PersonService.PersonServiceBase
     {
         var matches = Matching(request.SearchText);
         var response = new ListPersonsResponse { TotalCount = matches.Count, Page = request.Page, PageSize = request.PageSize };
-        response.Persons.AddRange(Store.PeoplePage(matches, request.Page, request.PageSize));
+        response.Persons.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

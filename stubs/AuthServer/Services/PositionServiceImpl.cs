@@ -85,7 +85,7 @@ public class PositionServiceImpl : PositionService.PositionServiceBase
             .Where(p => request.Category == "" || p.Category == request.Category)
             .Where(p => request.Level == 0 || p.Level == request.Level));
         var response = new ListPositionsResponse { TotalCount = matches.Count, Page = request.Page, PageSize = request.PageSize };
-        response.Positions.AddRange(Store.PeoplePage(matches, request.Page, request.PageSize));
+        response.Positions.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

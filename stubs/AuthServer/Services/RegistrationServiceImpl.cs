@@ -83,7 +83,6 @@ public class RegistrationServiceImpl : RegistrationService.RegistrationServiceBa
             .Where(r => !request.HasStatus || r.Request.Status == request.Status)
             .OrderBy(r => r.Sequence)
             .ToList();
-        var pageSize = request.PageSize > 0 ? request.PageSize : matches.Count;
         var response = new ListRegistrationRequestsResponse
         {
             Success = true,
@@ -92,7 +91,7 @@ public class RegistrationServiceImpl : RegistrationService.RegistrationServiceBa
             Page = request.Page,
             PageSize = request.PageSize
         };
-        response.Requests.AddRange(matches.Skip((Math.Max(request.Page, 1) - 1) * pageSize).Take(pageSize).Select(r => r.Request));
+        response.Requests.AddRange(Store.Page(matches, request.Page, request.PageSize).Select(r => r.Request));
         return Task.FromResult(response);
     }
 

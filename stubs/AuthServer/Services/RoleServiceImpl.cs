@@ -85,7 +85,7 @@ public class RoleServiceImpl : RoleService.RoleServiceBase
                 && (request.ServiceId == "" || r.ServiceId == request.ServiceId))
             .InCreationOrder().ToList();
         var response = new ListRolesResponse { TotalCount = matches.Count };
-        response.Roles.AddRange(RolePaging.Page(matches, request.Page, request.PageSize));
+        response.Roles.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
@@ -156,7 +156,7 @@ public class RoleServiceImpl : RoleService.RoleServiceBase
             .Where(p => request.ServiceId == "" || p.ServiceId == request.ServiceId)
             .OrderBy(p => p.CreateDate).ThenBy(p => p.Id, StringComparer.Ordinal).ToList();
         var response = new ListPermissionsResponse { TotalCount = matches.Count };
-        response.Permissions.AddRange(RolePaging.Page(matches, request.Page, request.PageSize));
+        response.Permissions.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

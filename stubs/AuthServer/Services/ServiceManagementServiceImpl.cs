@@ -73,7 +73,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
     {
         var all = _store.Services.Values.OrderBy(s => s.Code, StringComparer.Ordinal).ToList();
         var response = new ListServicesResponse { TotalCount = all.Count };
-        response.Services.AddRange(Page(all, request.Page, request.PageSize));
+        response.Services.AddRange(Store.Page(all, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
@@ -218,7 +218,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
                 && (!request.OnlyActive || (g.IsActive && (g.ExpirationDate == 0 || g.ExpirationDate > Store.Now()))))
             .OrderBy(g => g.SourceServiceId).ThenBy(g => g.TargetServiceId).ThenBy(g => g.PermissionCode).ThenBy(g => g.Id);
         var response = new ListServiceToServicePermissionsResponse();
-        response.Permissions.AddRange(Page(grants, request.Page, request.PageSize));
+        response.Permissions.AddRange(Store.Page(grants, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
@@ -249,7 +249,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
             ServiceId = service.Id,
             ServiceName = service.Name
         };
-        foreach (var (user, roles) in Page(matches, request.Page, request.PageSize))
+        foreach (var (user, roles) in Store.Page(matches, request.Page, request.PageSize))
         {
             var item = new ServiceAccessibleUserDto
             {
@@ -355,8 +355,4 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
 
     private string OrganizationName(string organizationId) =>
         _store.Organizations.GetValueOrDefault(organizationId)?.Name ?? "";
-
-    /// <summary>A 1-based page; a page size of 0 or less means all items.</summary>
-    private static IEnumerable<T> Page<T>(IEnumerable<T> items, int page, int pageSize) =>
-        pageSize <= 0 ? items : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize);
 }

@@ -104,7 +104,7 @@ public class ServiceModuleServiceImpl : ServiceModuleService.ServiceModuleServic
     {
         var all = Ordered(_store.ServiceModules.Values).ToList();
         var response = new ListServiceModulesResponse { TotalCount = all.Count };
-        response.Modules.AddRange(Page(all, request.Page, request.PageSize));
+        response.Modules.AddRange(Store.Page(all, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
@@ -184,7 +184,7 @@ public class ServiceModuleServiceImpl : ServiceModuleService.ServiceModuleServic
             .OrderBy(l => l.TargetModuleId).ThenBy(l => l.DisplayOrder).ThenBy(l => l.Id)
             .ToList();
         var response = new ListServiceModuleLinksResponse { TotalCount = links.Count };
-        response.Links.AddRange(Page(links, request.Page, request.PageSize));
+        response.Links.AddRange(Store.Page(links, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
@@ -203,8 +203,4 @@ public class ServiceModuleServiceImpl : ServiceModuleService.ServiceModuleServic
 
     private static IEnumerable<ServiceModuleDto> Ordered(IEnumerable<ServiceModuleDto> modules) =>
         modules.OrderBy(m => m.ServiceId).ThenBy(m => m.LoadOrder).ThenBy(m => m.Code, StringComparer.Ordinal);
-
-    /// <summary>A 1-based page; a page size of 0 or less means all items.</summary>
-    private static IEnumerable<T> Page<T>(IEnumerable<T> items, int page, int pageSize) =>
-        pageSize <= 0 ? items : items.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize);
 }

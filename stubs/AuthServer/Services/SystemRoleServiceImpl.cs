@@ -89,7 +89,7 @@ public class SystemRoleServiceImpl : SystemRoleService.SystemRoleServiceBase
     {
         var matches = _store.Roles.Values.Where(r => _store.FindRole(r.Id, RoleKind.System) != null).InCreationOrder().ToList();
         var response = new GetAllSystemRolesResponse { TotalCount = matches.Count };
-        response.Roles.AddRange(RolePaging.Page(matches, request.Page, request.PageSize));
+        response.Roles.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 

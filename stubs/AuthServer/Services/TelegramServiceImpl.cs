@@ -69,9 +69,8 @@ public class TelegramServiceImpl : TelegramService.TelegramServiceBase
             .Where(a => !request.HasIsActive || a.IsActive == request.IsActive)
             .OrderBy(a => a.CreateDate).ThenBy(a => a.TelegramId)
             .ToList();
-        var pageSize = request.PageSize > 0 ? request.PageSize : matches.Count;
         var response = new ListTelegramUsersResponse { Success = true, Message = "Telegram users", TotalCount = matches.Count };
-        response.Users.AddRange(matches.Skip((Math.Max(request.Page, 1) - 1) * pageSize).Take(pageSize).Select(a => a.ToTelegramUserDto()));
+        response.Users.AddRange(Store.Page(matches, request.Page, request.PageSize).Select(a => a.ToTelegramUserDto()));
         return Task.FromResult(response);
     }
 }

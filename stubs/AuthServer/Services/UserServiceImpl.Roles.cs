@@ -68,7 +68,7 @@ public partial class UserServiceImpl
             .OrderBy(u => u.Username, StringComparer.Ordinal)
             .ToList();
         var response = new GetUsersByRoleResponse { Success = true, Message = "Users found", TotalCount = matches.Count };
-        response.Users.AddRange(RolePaging.Page(matches, request.Page, request.PageSize));
+        response.Users.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 }

@@ -82,9 +82,8 @@ public partial class UserServiceImpl : UserService.UserServiceBase
                 || u.Email.Contains(request.Search, StringComparison.OrdinalIgnoreCase))
             .OrderBy(u => u.Username, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var pageSize = request.PageSize > 0 ? request.PageSize : matches.Count;
         var response = new ListUsersResponse { TotalCount = matches.Count };
-        response.Users.AddRange(matches.Skip((Math.Max(request.Page, 1) - 1) * pageSize).Take(pageSize));
+        response.Users.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 }

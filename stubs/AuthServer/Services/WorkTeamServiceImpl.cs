@@ -87,7 +87,7 @@ public class WorkTeamServiceImpl : WorkTeamService.WorkTeamServiceBase
             .Where(t => request.OrganizationId == "" || t.OrganizationId == request.OrganizationId)
             .Where(t => request.ParentWorkTeamId == "" || t.ParentWorkTeamId == request.ParentWorkTeamId));
         var response = new ListWorkTeamsResponse { TotalCount = matches.Count, Page = request.Page, PageSize = request.PageSize };
-        response.WorkTeams.AddRange(Store.PeoplePage(matches, request.Page, request.PageSize));
+        response.WorkTeams.AddRange(Store.Page(matches, request.Page, request.PageSize));
         return Task.FromResult(response);
     }
 
