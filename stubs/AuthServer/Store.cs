@@ -89,21 +89,28 @@ public partial class Store
             && (string.IsNullOrEmpty(serviceId) || r.ServiceId == serviceId)
             && (string.IsNullOrEmpty(organizationId) || r.OrganizationId == organizationId));
 
+    /// <summary>The user's assignments of active roles (same filters as RolesOf).</summary>
+    public IEnumerable<UserRole> ActiveRolesOf(string userId, string? serviceId = null, string? organizationId = null) =>
+        RolesOf(userId, serviceId, organizationId)
+            .Where(r => Roles.TryGetValue(r.RoleId, out var role) && role.IsActive);
+
     /// <summary>Names of the active roles the user holds (same filters as RolesOf).</summary>
     public List<string> RoleNamesOf(string userId, string? serviceId = null, string? organizationId = null) =>
         RolesOf(userId, serviceId, organizationId)
             .Select(r => Roles.TryGetValue(r.RoleId, out var role) && role.IsActive ? role.Name : null)
             .OfType<string>().Distinct().ToList();
 
-    /// <summary>Codes of the permissions the user's active roles grant (same filters as RolesOf).</summary>
-    public List<string> PermissionCodesOf(string userId, string? serviceId = null, string? organizationId = null)
+    /// <summary>Codes of the permissions the given roles grant.</summary>
+    public IEnumerable<string> PermissionCodesOfRoles(IEnumerable<string> roleIds)
     {
-        var roleIds = RolesOf(userId, serviceId, organizationId)
-            .Where(r => Roles.TryGetValue(r.RoleId, out var role) && role.IsActive)
-            .Select(r => r.RoleId).ToHashSet();
+        var ids = roleIds.ToHashSet();
         return RolePermissions.Keys
-            .Where(p => roleIds.Contains(p.RoleId) && Permissions.ContainsKey(p.PermissionId))
+            .Where(p => ids.Contains(p.RoleId) && Permissions.ContainsKey(p.PermissionId))
             .Select(p => Permissions[p.PermissionId].Code)
-            .Distinct().ToList();
+            .Distinct();
     }
+
+    /// <summary>Codes of the permissions the user's active roles grant (same filters as RolesOf).</summary>
+    public List<string> PermissionCodesOf(string userId, string? serviceId = null, string? organizationId = null) =>
+        PermissionCodesOfRoles(ActiveRolesOf(userId, serviceId, organizationId).Select(r => r.RoleId)).ToList();
 }

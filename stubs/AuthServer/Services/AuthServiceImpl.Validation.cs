@@ -80,7 +80,7 @@ public partial class AuthServiceImpl
     private TokenRecord? FindLiveToken(string accessToken)
     {
         var record = _store.Tokens.Values.FirstOrDefault(t => t.AccessToken == accessToken);
-        return record == null || record.IsRevoked || record.ExpiresAt <= Store.Now() || _tokenIssuer.Validate(accessToken) == null
+        return record == null || !IsActiveToken(record) || _tokenIssuer.Validate(accessToken) == null
             ? null
             : record;
     }

@@ -233,7 +233,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
 
         var matches = _store.Users.Values
             .Where(u => request.IncludeInactive || u.IsActive)
-            .Select(u => (User: u, Roles: ActiveRolesOf(u.Id, request.ServiceId, request.OrganizationId)
+            .Select(u => (User: u, Roles: _store.ActiveRolesOf(u.Id, request.ServiceId, request.OrganizationId)
                 .Where(r => request.RoleId == "" || r.RoleId == request.RoleId).ToList()))
             .Where(m => m.Roles.Count > 0)
             .OrderBy(m => m.User.Username, StringComparer.OrdinalIgnoreCase)
@@ -271,7 +271,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
             return Task.FromResult(new CheckUserAccessToServiceResponse { Success = false, Message = "User or service not found" });
         }
 
-        var roles = ActiveRolesOf(user.Id, service.Id, request.OrganizationId).ToList();
+        var roles = _store.ActiveRolesOf(user.Id, service.Id, request.OrganizationId).ToList();
         var hasAccess = user.IsActive && roles.Count > 0;
         _store.ServiceUsages.Enqueue(new ServiceUsage(service.Id, "", user.Id, hasAccess, Store.Now()));
 
@@ -289,7 +289,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
             OrganizationName = OrganizationName(request.OrganizationId)
         };
         response.Roles.AddRange(RoleEntities(roles));
-        response.Permissions.AddRange(PermissionCodes(roles));
+        response.Permissions.AddRange(_store.PermissionCodesOfRoles(roles.Select(r => r.RoleId)));
         return Task.FromResult(response);
     }
 
@@ -301,7 +301,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
         }
 
         var response = new GetUserServicesResponse { Success = true, Message = "Services found", UserId = user.Id, Username = user.Username };
-        foreach (var group in ActiveRolesOf(user.Id, null, request.OrganizationId).GroupBy(r => (r.ServiceId, r.OrganizationId)))
+        foreach (var group in _store.ActiveRolesOf(user.Id, null, request.OrganizationId).GroupBy(r => (r.ServiceId, r.OrganizationId)))
         {
             var service = _store.Services.GetValueOrDefault(group.Key.ServiceId);
             var item = new UserServiceAccessDto
@@ -314,7 +314,7 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
                 IsPrimaryOrganization = _store.Memberships.GetValueOrDefault((user.Id, group.Key.OrganizationId))
             };
             item.Roles.AddRange(RoleEntities(group));
-            item.Permissions.AddRange(PermissionCodes(group));
+            item.Permissions.AddRange(_store.PermissionCodesOfRoles(group.Select(r => r.RoleId)));
             response.Services.Add(item);
         }
         return Task.FromResult(response);
@@ -336,22 +336,8 @@ public class ServiceManagementServiceImpl : ServiceManagementService.ServiceMana
     private static ServiceCredential NewCredential() =>
         new("ak_" + Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"));
 
-    /// <summary>The user's assignments of active roles, for the service and organization when not empty.</summary>
-    private IEnumerable<UserRole> ActiveRolesOf(string userId, string? serviceId, string? organizationId) =>
-        _store.RolesOf(userId, serviceId, organizationId)
-            .Where(r => _store.Roles.TryGetValue(r.RoleId, out var role) && role.IsActive);
-
     private IEnumerable<RoleDto> RoleEntities(IEnumerable<UserRole> assignments) =>
         assignments.Select(r => r.RoleId).Distinct().Select(id => _store.Roles[id]);
-
-    private IEnumerable<string> PermissionCodes(IEnumerable<UserRole> assignments)
-    {
-        var roleIds = assignments.Select(r => r.RoleId).ToHashSet();
-        return _store.RolePermissions.Keys
-            .Where(p => roleIds.Contains(p.RoleId) && _store.Permissions.ContainsKey(p.PermissionId))
-            .Select(p => _store.Permissions[p.PermissionId].Code)
-            .Distinct();
-    }
 
     private string OrganizationName(string organizationId) =>
         _store.Organizations.GetValueOrDefault(organizationId)?.Name ?? "";

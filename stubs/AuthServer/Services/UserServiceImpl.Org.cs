@@ -97,9 +97,7 @@ public partial class UserServiceImpl
             access.Roles.AddRange(roleIds.Select(id => _store.Roles.TryGetValue(id, out var role)
                 ? role.Clone()
                 : new RoleDto { Id = id, Name = id, ServiceId = serviceId, IsActive = true }));
-            access.Permissions.AddRange(_store.RolePermissions.Keys
-                .Where(p => roleIds.Contains(p.RoleId) && _store.Permissions.ContainsKey(p.PermissionId))
-                .Select(p => _store.Permissions[p.PermissionId].Code).Distinct().OrderBy(c => c));
+            access.Permissions.AddRange(_store.PermissionCodesOfRoles(roleIds).OrderBy(c => c));
             response.ServiceAccess.Add(access);
         }
         return Task.FromResult(response);
