@@ -15,6 +15,8 @@ public class TokenValidationMiddleware : IMiddleware
 {
     private readonly TokenValidationOptions _options;
     private readonly ILogger<TokenValidationMiddleware> _logger;
+    private readonly JwtSecurityTokenHandler _tokenHandler = new();
+    private readonly TokenValidationParameters _parameters;
 
     /// <summary>
     /// Создает middleware; без зарегистрированных опций используются значения по умолчанию
@@ -23,6 +25,19 @@ public class TokenValidationMiddleware : IMiddleware
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _options = options ?? new TokenValidationOptions();
+        _parameters = new TokenValidationParameters
+        {
+            ValidateIssuer = _options.ValidateIssuer,
+            ValidIssuer = _options.ValidIssuer,
+            ValidateAudience = _options.ValidateAudience,
+            ValidAudience = _options.ValidAudience,
+            ValidateLifetime = _options.ValidateLifetime,
+            ValidateIssuerSigningKey = _options.ValidateIssuerSigningKey,
+            IssuerSigningKey = string.IsNullOrEmpty(_options.SecretKey)
+                ? null
+                : new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_options.SecretKey)),
+            ClockSkew = TimeSpan.FromMinutes(_options.ClockSkewMinutes)
+        };
     }
 
     /// <summary>
@@ -79,23 +94,9 @@ public class TokenValidationMiddleware : IMiddleware
 
     private ClaimsPrincipal? ValidateToken(string token)
     {
-        var parameters = new TokenValidationParameters
-        {
-            ValidateIssuer = _options.ValidateIssuer,
-            ValidIssuer = _options.ValidIssuer,
-            ValidateAudience = _options.ValidateAudience,
-            ValidAudience = _options.ValidAudience,
-            ValidateLifetime = _options.ValidateLifetime,
-            ValidateIssuerSigningKey = _options.ValidateIssuerSigningKey,
-            IssuerSigningKey = string.IsNullOrEmpty(_options.SecretKey)
-                ? null
-                : new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_options.SecretKey)),
-            ClockSkew = TimeSpan.FromMinutes(_options.ClockSkewMinutes)
-        };
-
         try
         {
-            return new JwtSecurityTokenHandler().ValidateToken(token, parameters, out _);
+            return _tokenHandler.ValidateToken(token, _parameters, out _);
         }
         catch (Exception ex)
         {
