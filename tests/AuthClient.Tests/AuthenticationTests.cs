@@ -20,19 +20,11 @@ public class AuthenticationTests : IClassFixture<StandInServer>
 
     private Store ServerStore => _server.App.Services.GetRequiredService<Store>();
 
-    private static async Task<string> RegisterAsync(ServiceProvider provider, string username, string password = Password)
-    {
-        var result = await StandInServer.Get<IUserRegistrationService>(provider)
-            .RegisterUserAsync(username, $"{username}@example.org", password);
-        Assert.True(result.Success, result.Message);
-        return result.User!.Id;
-    }
-
     [Fact]
     public async Task Login_stores_the_issued_tokens_and_a_wrong_password_is_a_failed_result()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "alice");
+        var userId = await StandInServer.RegisterUserAsync(provider, "alice");
         var auth = StandInServer.Get<IAuthenticationService>(provider);
 
         var refused = await auth.LoginAsync("alice", "wrong", "test-service");
@@ -52,7 +44,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Two_factor_login_completes_only_with_the_sent_code()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "bob");
+        var userId = await StandInServer.RegisterUserAsync(provider, "bob");
         var organization = (await StandInServer.Get<IOrganizationService>(provider).CreateOrganizationAsync(
             "TFA-ORG", "Second factor", "", twoFactorEnabled: true, twoFactorType: Models.Common.TwoFactorAuthType.Always)).Organization!;
         var auth = StandInServer.Get<IAuthenticationService>(provider);
@@ -83,7 +75,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Telegram_logins_find_the_linked_account()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "carol");
+        var userId = await StandInServer.RegisterUserAsync(provider, "carol");
         var linked = await StandInServer.Get<IProfileService>(provider)
             .AddTelegramAccountAsync(userId, new TelegramAccount { TelegramUserId = 7001, PhoneNumber = "+15550001" });
         Assert.True(linked.Success, linked.Message);
@@ -106,7 +98,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Refresh_swaps_the_refresh_token_for_a_new_pair()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "dave");
+        var userId = await StandInServer.RegisterUserAsync(provider, "dave");
         var auth = StandInServer.Get<IAuthenticationService>(provider);
         var login = await auth.LoginAsync("dave", Password, "test-service");
 
@@ -126,7 +118,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Logout_ends_the_token_and_clears_the_stored_tokens()
     {
         using var provider = _server.CreateClient();
-        await RegisterAsync(provider, "erin");
+        await StandInServer.RegisterUserAsync(provider, "erin");
         var auth = StandInServer.Get<IAuthenticationService>(provider);
         var login = await auth.LoginAsync("erin", Password, "test-service");
 
@@ -140,7 +132,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Change_password_needs_the_current_one()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "frank");
+        var userId = await StandInServer.RegisterUserAsync(provider, "frank");
         var auth = StandInServer.Get<IAuthenticationService>(provider);
 
         Assert.False((await auth.ChangePasswordAsync(userId, "wrong", "New#456", "test-service")).Success);
@@ -154,7 +146,7 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     public async Task Server_validates_tokens_and_checks_permissions_from_the_users_roles()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "grace");
+        var userId = await StandInServer.RegisterUserAsync(provider, "grace");
         var service = (await StandInServer.Get<IServiceManagementService>(provider).RegisterServiceAsync("docs-service", "Docs", "")).Service!;
         var role = (await StandInServer.Get<IRoleService>(provider).CreateRoleAsync("editor", "", service.Id)).Role!;
         var permissions = StandInServer.Get<IPermissionService>(provider);

@@ -19,13 +19,8 @@ public class OrganizationTests : IClassFixture<StandInServer>
         return created.Organization!;
     }
 
-    private static async Task<string> RegisterUser(ServiceProvider provider)
-    {
-        var name = Unique("user");
-        var registered = await StandInServer.Get<IUserRegistrationService>(provider).RegisterUserAsync(name, $"{name}@x", "Secret#123");
-        Assert.True(registered.Success, registered.Message);
-        return registered.User!.Id;
-    }
+    private static Task<string> RegisterUser(ServiceProvider provider) =>
+        StandInServer.RegisterUserAsync(provider, Unique("user"));
 
     [Fact]
     public async Task Organization_create_get_update_activate_delete()

@@ -17,13 +17,8 @@ public class RoleTests : IClassFixture<StandInServer>
 
     private static string NewId() => Guid.NewGuid().ToString("N");
 
-    private static async Task<string> RegisterUserAsync(ServiceProvider provider)
-    {
-        var name = "role-user-" + NewId()[..8];
-        var result = await StandInServer.Get<IUserRegistrationService>(provider).RegisterUserAsync(name, name + "@x", "Secret#123");
-        Assert.True(result.Success, result.Message);
-        return result.User!.Id;
-    }
+    private static Task<string> RegisterUserAsync(ServiceProvider provider) =>
+        StandInServer.RegisterUserAsync(provider, "role-user-" + NewId()[..8]);
 
     [Fact]
     public async Task Service_roles_create_get_update_activate_list_delete()

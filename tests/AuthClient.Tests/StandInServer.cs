@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using AuthClient.Configuration;
 using AuthClient.Extensions;
+using AuthClient.Services.Interfaces;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -52,6 +53,16 @@ public sealed class StandInServer : IAsyncLifetime
             configure?.Invoke(options);
         });
         return services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });
+    }
+
+    /// <summary>
+    /// Registers a user through IUserRegistrationService and returns its id.
+    /// </summary>
+    public static async Task<string> RegisterUserAsync(ServiceProvider provider, string username, string password = "Secret#123")
+    {
+        var result = await Get<IUserRegistrationService>(provider).RegisterUserAsync(username, $"{username}@example.org", password);
+        Assert.True(result.Success, result.Message);
+        return result.User!.Id;
     }
 
     /// <summary>

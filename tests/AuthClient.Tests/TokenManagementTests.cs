@@ -14,14 +14,6 @@ public class TokenManagementTests : IClassFixture<StandInServer>
 
     public TokenManagementTests(StandInServer server) => _server = server;
 
-    private static async Task<string> RegisterAsync(ServiceProvider provider, string username)
-    {
-        var result = await StandInServer.Get<IUserRegistrationService>(provider)
-            .RegisterUserAsync(username, $"{username}@example.org", Password);
-        Assert.True(result.Success, result.Message);
-        return result.User!.Id;
-    }
-
     private static async Task<string> LoginAsync(ServiceProvider provider, string username) =>
         (await StandInServer.Get<IAuthenticationService>(provider).LoginAsync(username, Password, "test-service")).Tokens!.AccessToken;
 
@@ -32,7 +24,7 @@ public class TokenManagementTests : IClassFixture<StandInServer>
     public async Task Active_tokens_are_paged_and_a_revoked_one_is_refused()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "lena");
+        var userId = await StandInServer.RegisterUserAsync(provider, "lena");
         var tokens = StandInServer.Get<ITokenManagementService>(provider);
         var firstAccess = await LoginAsync(provider, "lena");
         var firstId = (await tokens.GetUserActiveTokensAsync(userId)).Tokens.Single().TokenId;
@@ -57,8 +49,8 @@ public class TokenManagementTests : IClassFixture<StandInServer>
     public async Task Revoking_a_users_tokens_ends_all_of_them_and_only_theirs()
     {
         using var provider = _server.CreateClient();
-        var userId = await RegisterAsync(provider, "mike");
-        await RegisterAsync(provider, "nina");
+        var userId = await StandInServer.RegisterUserAsync(provider, "mike");
+        await StandInServer.RegisterUserAsync(provider, "nina");
         var mikeTokens = new[] { await LoginAsync(provider, "mike"), await LoginAsync(provider, "mike") };
         var ninaToken = await LoginAsync(provider, "nina");
         var tokens = StandInServer.Get<ITokenManagementService>(provider);
@@ -92,7 +84,7 @@ public class TokenManagementTests : IClassFixture<StandInServer>
     public async Task Cleanup_counts_on_a_dry_run_and_deletes_otherwise()
     {
         using var provider = _server.CreateClient();
-        await RegisterAsync(provider, "olga");
+        await StandInServer.RegisterUserAsync(provider, "olga");
         var liveAccess = await LoginAsync(provider, "olga");
         // A token that expired days ago cannot come from a call (tokens are issued for the future
         // and the client asks for at least one day), so the test puts one into the stand-in's store.
@@ -117,7 +109,7 @@ public class TokenManagementTests : IClassFixture<StandInServer>
     public async Task Statistics_count_the_stored_tokens_in_the_date_range()
     {
         using var provider = _server.CreateClient();
-        await RegisterAsync(provider, "pavel");
+        await StandInServer.RegisterUserAsync(provider, "pavel");
         var tokens = StandInServer.Get<ITokenManagementService>(provider);
         var before = (await tokens.GetTokenStatisticsAsync()).Statistics!;
 
