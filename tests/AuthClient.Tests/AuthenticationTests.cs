@@ -115,6 +115,28 @@ public class AuthenticationTests : IClassFixture<StandInServer>
     }
 
     [Fact]
+    public async Task Service_login_takes_the_current_key_and_secret_and_its_refresh_token_is_used_once()
+    {
+        using var provider = _server.CreateClient();
+        var (service, credentials) = await RegisteredService.CreateAsync(provider, "signing-in");
+        var auth = StandInServer.Get<IAuthenticationService>(provider);
+
+        var login = await auth.LoginServiceAsync(credentials.ApiKey, credentials.ApiSecret);
+        Assert.True(login.Success, login.Message);
+        Assert.Equal(service.Id, login.Tokens!.ServiceId);
+        Assert.Equal("AUTH_SERVICE_LOGIN_FAILED", (await auth.LoginServiceAsync(credentials.ApiKey, "wrong-secret")).ErrorCode);
+
+        var refreshed = await auth.RefreshServiceTokenAsync(login.Tokens.RefreshToken);
+        Assert.True(refreshed.Success, refreshed.Message);
+        Assert.Equal(service.Id, refreshed.Tokens!.ServiceId);
+        Assert.NotEqual(login.Tokens.RefreshToken, refreshed.Tokens.RefreshToken);
+        Assert.False((await auth.RefreshServiceTokenAsync(login.Tokens.RefreshToken)).Success);
+
+        await StandInServer.Get<IServiceManagementService>(provider).RegenerateCredentialsAsync(service.Id);
+        Assert.False((await auth.LoginServiceAsync(credentials.ApiKey, credentials.ApiSecret)).Success);
+    }
+
+    [Fact]
     public async Task Logout_ends_the_token_and_clears_the_stored_tokens()
     {
         using var provider = _server.CreateClient();

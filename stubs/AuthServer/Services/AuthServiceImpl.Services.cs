@@ -15,7 +15,10 @@ public partial class AuthServiceImpl
 
     public override Task<AuthResponse> LoginService(LoginServiceRequest request, ServerCallContext context)
     {
-        var service = _store.Services.Values.FirstOrDefault(s => s.Code == request.ServiceCode);
+        // Without a service code the service is found by its API key.
+        var service = _store.Services.Values.FirstOrDefault(s => request.ServiceCode == ""
+            ? _store.ServiceCredentials.GetValueOrDefault(s.Id)?.ApiKey == request.ApiKey
+            : s.Code == request.ServiceCode);
         if (service == null || service.Status != ServiceStatus.Active
             || !_store.ServiceCredentials.TryGetValue(service.Id, out var credential)
             || credential.ApiKey != request.ApiKey || credential.ApiSecret != request.ApiSecret)
