@@ -238,7 +238,7 @@ public class SystemKeyStoreExample
         {
             // Reports the exception type, so an exception from the storage is shown by name.
             Console.WriteLine($"Ошибка: {ex.GetType().Name} - {ex.Message}");
-            Console.WriteLine("Платформа: Linux - функциональность Secret Service еще не реализована");
+            Console.WriteLine("Системное хранилище ключей не удалось использовать");
         }
     }
 }

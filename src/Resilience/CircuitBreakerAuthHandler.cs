@@ -38,11 +38,13 @@ public class CircuitBreakerAuthHandler : DelegatingHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
+        var trial = false;
         lock (_lock)
         {
-            if (State == CircuitState.Open)
+            // Пока пробный запрос не решил, остальные получают тот же ответ, что и при открытой цепи
+            if (State != CircuitState.Closed)
             {
-                if (DateTime.UtcNow - _openedAt < _breakDuration)
+                if (State == CircuitState.HalfOpen || DateTime.UtcNow - _openedAt < _breakDuration)
                 {
                     _logger.LogWarning("Circuit is open, request to {Url} is rejected", request.RequestUri);
                     return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
@@ -53,6 +55,7 @@ public class CircuitBreakerAuthHandler : DelegatingHandler
                 }
 
                 State = CircuitState.HalfOpen;
+                trial = true;
             }
         }
 
@@ -69,6 +72,14 @@ public class CircuitBreakerAuthHandler : DelegatingHandler
         {
             RecordFailure();
             throw;
+        }
+        finally
+        {
+            // Отмененный пробный запрос ничего не решил: пробу получает следующий запрос
+            if (trial)
+                lock (_lock)
+                    if (State == CircuitState.HalfOpen)
+                        State = CircuitState.Open;
         }
     }
 

@@ -81,9 +81,9 @@ public class AccessLogTests : IClassFixture<StandInServer>
         var keepAll = await log.CleanupOldLogsAsync(daysToKeep: 1);
         Assert.Equal((true, 0), (keepAll.Success, keepAll.DeletedCount));
         var dryRun = await log.CleanupOldLogsAsync(daysToKeep: 0, dryRun: true);
-        Assert.Equal(before + 2, dryRun.DeletedCount);
+        Assert.Equal((before + 2, true), (dryRun.DeletedCount, dryRun.DryRun));
         var cleaned = await log.CleanupOldLogsAsync(daysToKeep: 0);
-        Assert.Equal(before + 3, cleaned.DeletedCount);
+        Assert.Equal((before + 3, false), (cleaned.DeletedCount, cleaned.DryRun));
 
         var left = await log.GetAccessLogsAsync();
         Assert.Equal("CleanupOldLogs", Assert.Single(left.Logs).Method);

@@ -1,8 +1,11 @@
+using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Security.Cryptography;
+using System.Text.Json;
 using AuthClient.Configuration;
 using AuthClient.Helpers;
+using AuthClient.Services.Implementations;
 
 namespace AuthClient.Tests;
 
@@ -58,6 +61,21 @@ public class HelperTests
         Assert.InRange(TokenHelper.GetTokenExpiration(jwt)!.Value, expires.AddSeconds(-1), expires);
         Assert.False(TokenHelper.IsTokenExpired(jwt));
         Assert.Null(TokenHelper.GetUserIdFromToken("not-a-jwt"));
+    }
+
+    [Fact]
+    public void Fingerprint_payload_reads_back_with_the_same_text_in_any_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+        try
+        {
+            var payload = new FingerprintTokenPayload("svc-a", new DateTime(2026, 12, 14, 5, 6, 7, DateTimeKind.Utc), "user-1", "42", "127.0.0.1", "agent", "fp");
+            var read = JsonSerializer.Deserialize<FingerprintTokenPayload>(JsonSerializer.Serialize(payload))!;
+            Assert.Equal(payload.ToString(), read.ToString());
+            Assert.StartsWith("svc-a|2026-12-14T05:06:07.0000000Z|", read.ToString());
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

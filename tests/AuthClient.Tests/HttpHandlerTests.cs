@@ -56,7 +56,7 @@ public class HttpHandlerTests : IClassFixture<StandInServer>, IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_circuit_opens_after_repeated_failures_fails_fast_and_lets_a_trial_call_through_after_its_pause()
+    public async Task The_circuit_opens_after_repeated_failures_fails_fast_and_lets_one_trial_call_through_after_its_pause()
     {
         using var provider = await SignedInProviderAsync();
         var http = provider.GetRequiredService<IHttpClientFactory>().CreateClient("peer");
@@ -67,9 +67,11 @@ public class HttpHandlerTests : IClassFixture<StandInServer>, IAsyncLifetime
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync(peer + "/ok")).StatusCode);
         Assert.Equal(CircuitBreakerAuthHandler.FailureThreshold, _peerHits);
 
-        // After the pause a failing trial opens the circuit again; a succeeding one closes it.
+        // After the pause one trial goes through while parallel calls fail fast; a failing trial
+        // opens the circuit again, a succeeding one closes it.
         await Task.Delay(BreakDuration + TimeSpan.FromMilliseconds(200));
-        Assert.Equal(HttpStatusCode.InternalServerError, (await http.GetAsync(peer + "/fail")).StatusCode);
+        var parallel = await Task.WhenAll(Enumerable.Range(0, 5).Select(_ => http.GetAsync(peer + "/fail")));
+        Assert.Equal(4, parallel.Count(r => r.StatusCode == HttpStatusCode.ServiceUnavailable));
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync(peer + "/ok")).StatusCode);
         await Task.Delay(BreakDuration + TimeSpan.FromMilliseconds(200));
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(peer + "/ok")).StatusCode);

@@ -124,7 +124,9 @@ public class RoleTests : IClassFixture<StandInServer>
         var service = NewId();
 
         var role = (await systemRoles.CreateSystemRoleAsync("Auditor", "", "auditor-" + NewId(), permissionIds: new[] { read.Id, read.Id })).Role!;
-        Assert.Equal(new[] { read.Id }, (await systemRoles.GetSystemRolePermissionsAsync(role.Id)).Permissions.Select(p => p.Id));
+        var first = await systemRoles.GetSystemRolePermissionsAsync(role.Id);
+        Assert.Equal(new[] { read.Id }, first.Permissions.Select(p => p.Id));
+        Assert.Equal(1, first.TotalCount);
         Assert.True((await systemRoles.AssignPermissionToSystemRoleAsync(role.Id, export.Id)).Success);
         Assert.False((await systemRoles.AssignPermissionToSystemRoleAsync(role.Id, export.Id)).Success);
         Assert.True((await systemRoles.RemovePermissionFromSystemRoleAsync(role.Id, read.Id)).Success);

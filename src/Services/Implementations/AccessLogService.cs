@@ -513,7 +513,8 @@ namespace AuthClient.Services.Implementations
                 {
                     Success = response.Success,
                     Message = response.Message,
-                    DeletedCount = response.DeletedCount
+                    DeletedCount = response.DeletedCount,
+                    DryRun = dryRun
                 };
             }
             catch (RpcException ex)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DordeMex.AuthServer.Contracts.Protos;
@@ -180,9 +181,9 @@ public class FingerprintTokenPayloadJsonConverter : JsonConverter<FingerprintTok
                     serviceId = reader.GetString();
                     break;
                 case "CreatedAt":
-                    // Parses the "O" text written by Write. A null or missing value throws, and
-                    // parsing depends on the current culture.
-                    createdAt = DateTime.Parse(reader.GetString()!);
+                    // Parses the "O" text written by Write with its value and Kind, whatever the
+                    // current culture. A null value throws.
+                    createdAt = DateTime.Parse(reader.GetString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                     break;
                 case "AuthUserId":
                     authUserId = reader.GetString();

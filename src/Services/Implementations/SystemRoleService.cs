@@ -645,7 +645,8 @@ public class SystemRoleService : ISystemRoleService
             {
                 Success = true,
                 Message = "Permissions retrieved successfully",
-                Permissions = permissions
+                Permissions = permissions,
+                TotalCount = permissions.Count
             };
         }
         catch (RpcException ex)
