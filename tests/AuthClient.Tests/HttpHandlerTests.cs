@@ -71,7 +71,8 @@ public class HttpHandlerTests : IClassFixture<StandInServer>, IAsyncLifetime
         // opens the circuit again, a succeeding one closes it.
         await Task.Delay(BreakDuration + TimeSpan.FromMilliseconds(200));
         var parallel = await Task.WhenAll(Enumerable.Range(0, 5).Select(_ => http.GetAsync(peer + "/fail")));
-        Assert.Equal(4, parallel.Count(r => r.StatusCode == HttpStatusCode.ServiceUnavailable));
+        Assert.Equal(new[] { HttpStatusCode.InternalServerError }.Concat(Enumerable.Repeat(HttpStatusCode.ServiceUnavailable, 4)),
+            parallel.Select(r => r.StatusCode).Order());
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync(peer + "/ok")).StatusCode);
         await Task.Delay(BreakDuration + TimeSpan.FromMilliseconds(200));
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(peer + "/ok")).StatusCode);
