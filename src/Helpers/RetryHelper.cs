@@ -1,4 +1,5 @@
 using AuthClient.Configuration;
+using Grpc.Core;
 using Microsoft.Extensions.Logging;
 
 namespace AuthClient.Helpers;
@@ -11,9 +12,10 @@ namespace AuthClient.Helpers;
 public static class RetryHelper
 {
     /// <summary>
-    /// This shared instance is used only for jitter.
+    /// This shared instance is used only for jitter; Random.Shared is safe to use from several
+    /// threads at once.
     /// </summary>
-    private static readonly Random Random = new();
+    private static readonly Random Random = System.Random.Shared;
 
     /// <summary>
     /// Выполняет асинхронную операцию с retry логикой.
@@ -201,5 +203,15 @@ public static class RetryHelper
         }
 
         return true; // По умолчанию считаем любую ошибку transient
+    }
+
+    /// <summary>
+    /// Для неидемпотентных вызовов (создание, удаление, увольнение, выдача прав, смена пароля):
+    /// повтор только при Unavailable, когда запрос не дошёл до сервера. После таймаута или
+    /// внутренней ошибки сервер мог уже выполнить запрос, и повтор дал бы дубликат или ложную ошибку.
+    /// </summary>
+    public static bool ShouldRetryNonIdempotentGrpcError(Exception exception)
+    {
+        return exception is RpcException { StatusCode: StatusCode.Unavailable };
     }
 }

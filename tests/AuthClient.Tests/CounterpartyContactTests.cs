@@ -63,4 +63,16 @@ public class CounterpartyContactTests : IClassFixture<StandInServer>
         var person = (await StandInServer.Get<IPersonService>(provider).GetPersonAsync(personId)).Person!;
         Assert.Equal(("Ivan", "Petrov"), (person.FirstName, person.LastName));
     }
+
+    [Fact]
+    public async Task A_create_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreateCounterpartyContact", out var calls);
+        var contacts = StandInServer.Get<ICounterpartyContactService>(provider);
+        var counterpartyId = Guid.NewGuid().ToString();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => contacts.CreateCounterpartyContactAsync(counterpartyId, 1, "org-1", "Lost Reply"));
+        Assert.Equal(1, calls.Value);
+        Assert.Equal(1, (await contacts.GetByCounterpartyIdAsync(counterpartyId)).TotalCount);
+    }
 }

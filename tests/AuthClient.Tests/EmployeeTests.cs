@@ -56,4 +56,20 @@ public class EmployeeTests : IClassFixture<StandInServer>
         updated = await employees.UpdateEmployeeAsync(employee.Id, employeeStatus: EmployeeStatus.Active);
         Assert.Equal(EmployeeStatus.Active, updated.Employee!.EmployeeStatus);
     }
+
+    [Fact]
+    public async Task A_create_or_delete_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreateEmployee", out var calls);
+        var employees = StandInServer.Get<IEmployeeService>(provider);
+        var person = (await StandInServer.Get<IPersonService>(provider).CreatePersonAsync("Lost", "Reply")).Person!;
+
+        await Assert.ThrowsAnyAsync<Exception>(() => employees.CreateEmployeeAsync(person.Id, "org-lost"));
+        Assert.Equal(1, calls.Value);
+        var employee = Assert.Single((await employees.ListEmployeesAsync(organizationId: "org-lost")).Employees);
+
+        using var deleting = _server.CreateClientLosingFirstReply("DeleteEmployee", out calls);
+        await Assert.ThrowsAnyAsync<Exception>(() => StandInServer.Get<IEmployeeService>(deleting).DeleteEmployeeAsync(employee.Id));
+        Assert.Equal(1, calls.Value);
+    }
 }

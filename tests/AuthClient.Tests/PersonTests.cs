@@ -39,4 +39,15 @@ public class PersonTests : IClassFixture<StandInServer>
         Assert.False((await persons.GetPersonAsync(got.Person.Id)).Success);
         Assert.False((await persons.DeletePersonAsync(got.Person.Id)).Success);
     }
+
+    [Fact]
+    public async Task A_create_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreatePerson", out var calls);
+        var persons = StandInServer.Get<IPersonService>(provider);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => persons.CreatePersonAsync("Lost", "Reply"));
+        Assert.Equal(1, calls.Value);
+        Assert.Single((await persons.SearchPersonsAsync("Lost")).Persons);
+    }
 }

@@ -58,4 +58,15 @@ public class PositionTests : IClassFixture<StandInServer>
         await employees.TerminateEmployeeAsync(hired.Employee!.Id, "left");
         Assert.Equal(0, (await positions.GetEmployeeCountAsync(position.Id)).EmployeeCount);
     }
+
+    [Fact]
+    public async Task A_create_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreatePosition", out var calls);
+        var positions = StandInServer.Get<IPositionService>(provider);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => positions.CreatePositionAsync("Lost", "Lost reply", "LOST"));
+        Assert.Equal(1, calls.Value);
+        Assert.True((await positions.GetPositionByCodeAsync("LOST")).Success);
+    }
 }

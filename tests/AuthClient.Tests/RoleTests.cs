@@ -83,6 +83,18 @@ public class RoleTests : IClassFixture<StandInServer>
     }
 
     [Fact]
+    public async Task A_permission_create_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreatePermission", out var calls);
+        var permissions = StandInServer.Get<IPermissionService>(provider);
+        var service = NewId();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => permissions.CreatePermissionAsync("doc.lost", "Lost", "", service));
+        Assert.Equal(1, calls.Value);
+        Assert.Equal(1, (await permissions.ListPermissionsAsync(1, 50, service)).TotalCount);
+    }
+
+    [Fact]
     public async Task System_roles_create_get_by_id_and_code_update_deactivate_list()
     {
         using var provider = _server.CreateClient();

@@ -60,4 +60,19 @@ public class WorkTeamTests : IClassFixture<StandInServer>
         Assert.False((await teams.DeleteWorkTeamAsync(root.Id)).Success);
         Assert.False((await teams.UpdateWorkTeamAsync(root.Id, parentWorkTeamId: grandchild.Id)).Success);
     }
+
+    [Fact]
+    public async Task A_create_or_delete_whose_reply_is_lost_is_not_sent_again()
+    {
+        using var provider = _server.CreateClientLosingFirstReply("CreateWorkTeam", out var calls);
+        var teams = StandInServer.Get<IWorkTeamService>(provider);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => teams.CreateWorkTeamAsync("Lost", "L", "org-lost"));
+        Assert.Equal(1, calls.Value);
+        var team = (await teams.GetWorkTeamByCodeAsync("L", "org-lost")).WorkTeam!;
+
+        using var deleting = _server.CreateClientLosingFirstReply("DeleteWorkTeam", out calls);
+        await Assert.ThrowsAnyAsync<Exception>(() => StandInServer.Get<IWorkTeamService>(deleting).DeleteWorkTeamAsync(team.Id));
+        Assert.Equal(1, calls.Value);
+    }
 }

@@ -327,7 +327,7 @@ public class AuthenticationService : IAuthenticationService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                shouldRetry: ShouldRetryGrpcError,
+                shouldRetry: RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)

@@ -97,7 +97,7 @@ public class CounterpartyContactService : ICounterpartyContactService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A response with Success = true but no Contact is still reported as a failure, so a
@@ -307,7 +307,7 @@ public class CounterpartyContactService : ICounterpartyContactService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // Delete has no payload to check, so the server's Success and Message are passed

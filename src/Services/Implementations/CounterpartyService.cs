@@ -103,7 +103,7 @@ public class CounterpartyService : ICounterpartyService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A server-side refusal or a reply without a counterparty becomes a failed result
@@ -435,7 +435,7 @@ public class CounterpartyService : ICounterpartyService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // Same contract as activation: the server's Success and Message are passed through

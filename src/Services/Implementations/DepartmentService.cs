@@ -103,7 +103,7 @@ public class DepartmentService : IDepartmentService
                         cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // If the server answers but reports failure, the method returns a result with Success
@@ -412,8 +412,8 @@ public class DepartmentService : IDepartmentService
                 ForceDelete = forceDelete
             };
 
-            // Delete is retried like any other call. If an attempt times out after the server has
-            // already deleted the department, the next attempt may be answered with NotFound.
+            // Delete is retried only when the server was unavailable, so an attempt that timed out
+            // after the server deleted the department is not answered with NotFound by a repeat.
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () =>
                 {
@@ -423,7 +423,7 @@ public class DepartmentService : IDepartmentService
                         cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)

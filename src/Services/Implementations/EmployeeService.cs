@@ -77,7 +77,7 @@ public class EmployeeService : IEmployeeService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken)
                 .ConfigureAwait(false);
 
@@ -261,16 +261,15 @@ public class EmployeeService : IEmployeeService
                     : 0
             };
 
-            // Terminate is retried like the reads, and Internal and Aborted both count as
-            // retryable, so a call the server carried out before failing may be sent a second
-            // time.
+            // Terminate is retried only when the server was unavailable, so a call the server
+            // carried out before failing is not sent a second time.
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.TerminateEmployeeAsync(
                     request, 
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken)
                 .ConfigureAwait(false);
 
@@ -315,15 +314,15 @@ public class EmployeeService : IEmployeeService
                 EmployeeId = employeeId
             };
 
-            // Delete is retried too, so an attempt may reach a server that already removed the
-            // record on an earlier try, and the reply then reflects that second attempt.
+            // Delete is retried only when the server was unavailable, so no attempt reaches a
+            // server that already removed the record on an earlier try.
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.DeleteEmployeeAsync(
                     request, 
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken)
                 .ConfigureAwait(false);
 

@@ -73,7 +73,7 @@ public class OrganizationRoleService : IOrganizationRoleService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)

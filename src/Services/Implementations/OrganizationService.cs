@@ -81,7 +81,7 @@ public class OrganizationService : IOrganizationService
 					deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
 					cancellationToken: cancellationToken),
 				_options.Retry,
-				ShouldRetryGrpcError,
+				RetryHelper.ShouldRetryNonIdempotentGrpcError,
 				cancellationToken)
 				.ConfigureAwait(false);
 
@@ -404,7 +404,7 @@ public class OrganizationService : IOrganizationService
 					deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
 					cancellationToken: cancellationToken),
 				_options.Retry,
-				ShouldRetryGrpcError,
+				RetryHelper.ShouldRetryNonIdempotentGrpcError,
 				cancellationToken)
 				.ConfigureAwait(false);
 
@@ -752,9 +752,9 @@ public class OrganizationService : IOrganizationService
 	/// </summary>
 	private bool ShouldRetryGrpcError(Exception exception)
 	{
-		// The five codes listed are treated as temporary. Internal and Aborted are retried even
-		// for writes such as create and delete, so a server that applied the change and then
-		// failed may see it again.
+		// The five codes listed are treated as temporary. Create and delete use
+		// RetryHelper.ShouldRetryNonIdempotentGrpcError instead, so a server that applied the
+		// change and then failed does not see it again.
 		if (exception is RpcException rpcEx)
 		{
 			return rpcEx.StatusCode switch

@@ -69,16 +69,16 @@ public class PermissionService : IPermissionService
             var response = await Helpers.RetryHelper.ExecuteWithRetryAsync(
                 async () =>
                 {
-                    // The same request instance is resent on every attempt, so a create that
-                    // reached the server before a retried failure (for example Internal or
-                    // DeadlineExceeded) may be sent again and come back as AlreadyExists.
+                    // The same request instance is resent on every attempt; a create is retried
+                    // only when the server was unavailable, so one that reached the server before
+                    // an Internal or DeadlineExceeded failure is not sent again.
                     return await _grpcClient.CreatePermissionAsync(
                         request,
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)
@@ -272,7 +272,7 @@ public class PermissionService : IPermissionService
                         cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)

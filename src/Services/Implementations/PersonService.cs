@@ -93,7 +93,7 @@ public class PersonService : IPersonService
                     return await _grpcClient.CreatePersonAsync(request, deadline: DateTime.UtcNow.Add(_options.OperationTimeout), cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A server-reported failure arrives as a normal reply, not an exception, so it is
@@ -334,7 +334,7 @@ public class PersonService : IPersonService
                     return await _grpcClient.DeletePersonAsync(request, deadline: DateTime.UtcNow.Add(_options.OperationTimeout), cancellationToken: cancellationToken);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // Both outcomes return the server's Success and Message unchanged; only the log level

@@ -94,7 +94,7 @@ namespace AuthClient.Services.Implementations
                             cancellationToken: cancellationToken);
                     },
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken)
                     .ConfigureAwait(false);
 
@@ -371,7 +371,7 @@ namespace AuthClient.Services.Implementations
                             cancellationToken: cancellationToken);
                     },
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken)
                     .ConfigureAwait(false);
 

@@ -66,7 +66,7 @@ public class RoleService : IRoleService
                 return await _grpcClient.CreateRoleAsync(request,
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken);
-            }, _options.Retry, ShouldRetryGrpcError, cancellationToken).ConfigureAwait(false);
+            }, _options.Retry, RetryHelper.ShouldRetryNonIdempotentGrpcError, cancellationToken).ConfigureAwait(false);
 
             // A reply with Success = false is a business refusal, not a transport error. It is
             // returned as a result without throwing and is not retried.
@@ -228,7 +228,7 @@ public class RoleService : IRoleService
                 return await _grpcClient.DeleteRoleAsync(request,
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken);
-            }, _options.Retry, ShouldRetryGrpcError, cancellationToken).ConfigureAwait(false);
+            }, _options.Retry, RetryHelper.ShouldRetryNonIdempotentGrpcError, cancellationToken).ConfigureAwait(false);
 
             // Unlike Create, Get and Update, a refusal here still goes through the common result
             // below, with Success copied from the reply.
@@ -409,9 +409,9 @@ public class RoleService : IRoleService
     {
         if (exception is RpcException rpcException)
         {
-            // Create, Update, Delete, Activate and Deactivate are retried on these codes too.
-            // After Unavailable or DeadlineExceeded the server may already have applied the
-            // change, so a repeat can return a failure such as AlreadyExists.
+            // Update, Activate and Deactivate are retried on these codes too; Create and Delete
+            // retry only on Unavailable (RetryHelper.ShouldRetryNonIdempotentGrpcError), because
+            // after DeadlineExceeded the server may already have applied the change.
             return rpcException.StatusCode switch
             {
                 StatusCode.Unavailable => true,

@@ -70,7 +70,7 @@ public class ServiceManagementService : IServiceManagementService
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A failure reported by the server in the response body is returned as a result with
@@ -889,7 +889,7 @@ public class ServiceManagementService : IServiceManagementService
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             if (!response.Success)

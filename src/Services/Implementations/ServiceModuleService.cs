@@ -99,7 +99,7 @@ namespace AuthClient.Services.Implementations
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken).ConfigureAwait(false);
 
                 // A reply that reports success but has no module is treated as a failure. This way
@@ -326,7 +326,7 @@ namespace AuthClient.Services.Implementations
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken).ConfigureAwait(false);
 
                 // Failures are logged at Information level here, not Warning. The same template
@@ -756,7 +756,7 @@ namespace AuthClient.Services.Implementations
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken).ConfigureAwait(false);
 
                 // As with modules, a successful reply without a Link is reported as a failure.
@@ -816,7 +816,7 @@ namespace AuthClient.Services.Implementations
                         deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                         cancellationToken: cancellationToken),
                     _options.Retry,
-                    ShouldRetryGrpcError,
+                    RetryHelper.ShouldRetryNonIdempotentGrpcError,
                     cancellationToken).ConfigureAwait(false);
 
                 _logger.LogInformation(

@@ -84,7 +84,7 @@ public class SystemRoleService : ISystemRoleService
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout),
                     cancellationToken: cancellationToken),
                 _options.Retry,
-                shouldRetry: ShouldRetryGrpcError,
+                shouldRetry: RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             // A business-level refusal reported in the response is returned as a failed result,

@@ -107,7 +107,7 @@ public class UserAssignmentService : IUserAssignmentService
                     cancellationToken: cancellationToken,
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout)),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A business-level refusal (Success=false) comes back as a normal result with the

@@ -91,7 +91,7 @@ public class UserRegistrationService : IUserRegistrationService
                     return await _userServiceClient.CreateUserAsync(request, cancellationToken: timeoutCts.Token);
                 },
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken);
 
             // A response that reports Success but carries no User is treated as a failure, so
@@ -522,8 +522,8 @@ public class UserRegistrationService : IUserRegistrationService
     {
         if (exception is RpcException rpcEx)
         {
-            // Adding a status here makes every operation in this class retry it. That includes
-            // CreateUser, so a retried create can reach the server more than once.
+            // Adding a status here makes every operation in this class but CreateUser retry it;
+            // CreateUser retries only on Unavailable, so a create reaches the server once.
             return rpcEx.StatusCode switch
             {
                 StatusCode.Unavailable => true,      // Сервис недоступен

@@ -85,7 +85,7 @@ public class WorkTeamService : IWorkTeamService
                     cancellationToken: cancellationToken,
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout)),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // A server-side failure reported in the body comes back as a result with Success false
@@ -324,7 +324,7 @@ public class WorkTeamService : IWorkTeamService
                     cancellationToken: cancellationToken,
                     deadline: DateTime.UtcNow.Add(_options.OperationTimeout)),
                 _options.Retry,
-                ShouldRetryGrpcError,
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             // Delete passes the server's Success flag straight through instead of returning early.
@@ -606,9 +606,9 @@ public class WorkTeamService : IWorkTeamService
         // the same answer.
         if (exception is RpcException rpcEx)
         {
-            // Internal and Aborted are retried, so a non-idempotent call such as Create or Delete
-            // can reach the server more than once if the first attempt was applied before the
-            // error came back.
+            // Internal and Aborted are retried here; Create and Delete use
+            // RetryHelper.ShouldRetryNonIdempotentGrpcError, so they do not reach the server
+            // again after an attempt that was applied before the error came back.
             return rpcEx.StatusCode switch
             {
                 StatusCode.Unavailable => true,
