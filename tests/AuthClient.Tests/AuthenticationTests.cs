@@ -48,6 +48,8 @@ public class AuthenticationTests : IClassFixture<StandInServer>
         var organization = (await StandInServer.Get<IOrganizationService>(provider).CreateOrganizationAsync(
             "TFA-ORG", "Second factor", "", twoFactorEnabled: true, twoFactorType: Models.Common.TwoFactorAuthType.Always)).Organization!;
         var auth = StandInServer.Get<IAuthenticationService>(provider);
+        // An update that leaves the 2FA arguments out keeps the organization's second factor.
+        await StandInServer.Get<IOrganizationService>(provider).UpdateOrganizationAsync(organization.Id, organization.Code, "Renamed", null);
 
         Assert.Equal(TwoFactorStatus.NotRequired, (await auth.LoginAsync("bob", Password, "test-service")).Tokens!.TwoFactorStatus);
         var login = await auth.LoginAsync("bob", Password, "test-service", organization.Id);

@@ -39,6 +39,9 @@ public class DepartmentTests : IClassFixture<StandInServer>
         var updated = (await departments.UpdateDepartmentAsync(created.Id, "FIN2", "Finance 2", null, sortOrder: 1, counterpartyId: "cp-2")).Department!;
         Assert.Equal(("FIN2", "Finance 2", 1, "cp-2"), (updated.Code, updated.Name, updated.DisplayOrder, updated.CounterpartyId));
         Assert.Equal("cp-2", (await departments.GetDepartmentAsync(created.Id)).Department!.CounterpartyId);
+        // A null code and name leave the stored ones.
+        updated = (await departments.UpdateDepartmentAsync(created.Id, null, null, "Books", sortOrder: 1, counterpartyId: "cp-2")).Department!;
+        Assert.Equal(("FIN2", "Finance 2", "Books"), (updated.Code, updated.Name, updated.Description));
 
         var other = await CreateDept(departments, orgId, "Audit", order: 5);
         Assert.Equal(new[] { "Finance 2", "Audit" }, (await departments.ListDepartmentsAsync(orgId)).Departments.Select(d => d.Name));

@@ -110,6 +110,9 @@ public class RoleTests : IClassFixture<StandInServer>
 
         var updated = (await systemRoles.UpdateSystemRoleAsync(created.Id, null, "audits everything")).Role!;
         Assert.Equal(("Auditor", "audits everything"), (updated.Name, updated.Description));
+        // The 2FA arguments left out keep the role's second factor, as the server holds it.
+        var details = _server.App.Services.GetRequiredService<AuthServer.Store>().RoleDetails[created.Id];
+        Assert.Equal((true, AuthServer.Contracts.TwoFactorAuthType.Always, 30), (details.TwoFactorEnabled, details.TwoFactorType, details.TwoFactorPeriodDays));
 
         Assert.True((await systemRoles.DeleteSystemRoleAsync(created.Id)).Success);
         Assert.False((await systemRoles.GetSystemRoleAsync(created.Id)).Role!.IsActive);
@@ -164,6 +167,7 @@ public class RoleTests : IClassFixture<StandInServer>
 
         var updated = (await orgRoles.UpdateOrganizationRoleAsync(manager.Id, "Head manager", "")).Role!;
         Assert.Equal(("Head manager", "manages"), (updated.Name, updated.Description));
+        Assert.True(_server.App.Services.GetRequiredService<AuthServer.Store>().RoleDetails[manager.Id].TwoFactorEnabled);
         Assert.Equal("Head manager", (await orgRoles.GetOrganizationRoleAsync(manager.Id)).Role!.Name);
 
         Assert.True((await orgRoles.DeleteOrganizationRoleAsync(manager.Id)).Success);

@@ -52,6 +52,18 @@ public class TokenStorageTests
         var storage = new InMemoryTokenStorage(Microsoft.Extensions.Options.Options.Create(Options(TokenStorageType.InMemory)),
             NullLogger<InMemoryTokenStorage>.Instance);
         await SaveReadUpdateClear(storage);
+
+        // The getters read the tokens saved last, whoever they belong to.
+        var inAnHour = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+        var anonymous = Tokens("anonymous", inAnHour);
+        anonymous.UserId = null;
+        await storage.SaveTokensAsync(anonymous);
+        await storage.SaveTokensAsync(Tokens("user-1", inAnHour));
+        Assert.Equal("user-1", await storage.GetAccessTokenAsync());
+        var second = Tokens("user-2", inAnHour);
+        second.UserId = "user-2";
+        await storage.SaveTokensAsync(second);
+        Assert.Equal("user-2", await storage.GetAccessTokenAsync());
     }
 
     [Fact]

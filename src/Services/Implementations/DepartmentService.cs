@@ -223,12 +223,12 @@ public class DepartmentService : IDepartmentService
 
             // Update uses the same empty-string convention as create, so an empty value in an
             // optional field may mean "clear it" rather than "leave unchanged", depending on the
-            // server.
+            // server. A null code or name is sent empty, which leaves the stored one.
             var request = new UpdateDepartmentRequest
             {
                 DepartmentId = departmentId,
-                Code = code,
-                Name = name,
+                Code = code ?? string.Empty,
+                Name = name ?? string.Empty,
                 Description = description ?? string.Empty,
                 ParentDepartmentId = parentDepartmentId ?? string.Empty,
                 DisplayOrder = sortOrder,

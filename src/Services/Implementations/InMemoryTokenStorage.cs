@@ -21,8 +21,8 @@ namespace AuthClient.Services.Implementations
     public class InMemoryTokenStorage : ITokenStorage
     {
         /// <summary>
-        /// Entries are keyed per user and service, but the getters read only the default key or
-        /// else one arbitrary entry.
+        /// Entries are keyed per user and service; the getters read the entry saved last, or else
+        /// one arbitrary entry.
         /// </summary>
         private readonly ConcurrentDictionary<string, AuthTokens> _tokenStore;
         private readonly TokenStorageOptions _options;
@@ -31,6 +31,10 @@ namespace AuthClient.Services.Implementations
         /// Key used for tokens that carry no UserId.
         /// </summary>
         private readonly string _defaultKey = "default"; // For simple scenarios where only one user session is needed
+        /// <summary>
+        /// Key of the entry saved or updated last; null until the first save.
+        /// </summary>
+        private volatile string? _currentKey;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="InMemoryTokenStorage"/> class
@@ -81,6 +85,7 @@ namespace AuthClient.Services.Implementations
 
                 // The last write wins for a given key.
                 _tokenStore.AddOrUpdate(key, tokensToStore, (k, old) => tokensToStore);
+                _currentKey = key;
 
                 _logger.LogInformation("Tokens saved successfully for user {UserId}, service {ServiceId}, expires at {ExpiresAt}",
                     tokens.UserId,
@@ -108,10 +113,9 @@ namespace AuthClient.Services.Implementations
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // The default key comes first, then any stored entry. With several users stored,
-                // which entry is returned is not defined, because ConcurrentDictionary has no
-                // ordering.
-                if (!_tokenStore.TryGetValue(_defaultKey, out var tokens))
+                // The entry saved last comes first (the default key before any save), then any
+                // stored entry, in no defined order, because ConcurrentDictionary has no ordering.
+                if (!_tokenStore.TryGetValue(_currentKey ?? _defaultKey, out var tokens))
                 {
                     tokens = _tokenStore.Values.FirstOrDefault();
                     if (tokens == null)
@@ -174,6 +178,7 @@ namespace AuthClient.Services.Implementations
                 }
 
                 _tokenStore.AddOrUpdate(key, tokensToStore, (k, old) => tokensToStore);
+                _currentKey = key;
 
                 _logger.LogInformation("Tokens updated successfully for user {UserId}, new expiration: {ExpiresAt}",
                     tokens.UserId, tokens.ExpiresAtDateTime);
@@ -250,7 +255,7 @@ namespace AuthClient.Services.Implementations
 
                 return isValid;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Error occurred while checking token validity");
                 return false;
@@ -280,7 +285,7 @@ namespace AuthClient.Services.Implementations
                 _logger.LogDebug("Access token retrieved successfully");
                 return tokens.AccessToken;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Failed to retrieve access token");
                 return null;
@@ -304,9 +309,10 @@ namespace AuthClient.Services.Implementations
                 _logger.LogDebug("Refresh token retrieved successfully");
                 return tokens.RefreshToken;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                // As with the access token, a failure returns null and does not throw.
+                // As with the access token, a failure returns null and does not throw; a cancellation
+                // is rethrown.
                 _logger.LogError(ex, "Failed to retrieve refresh token");
                 return null;
             }

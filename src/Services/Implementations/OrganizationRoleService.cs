@@ -181,10 +181,15 @@ public class OrganizationRoleService : IOrganizationRoleService
                 RoleId = organizationRoleId,
                 Name = name ?? string.Empty,
                 Description = description ?? string.Empty,
-                TwoFactorEnabled = (twoFactorType ?? 0) != 0,
-                TwoFactorType = (TwoFactorAuthType)(twoFactorType ?? 0),
                 TwoFactorPeriodDays = 0
             };
+            // A null twoFactorType leaves the optional 2FA fields unset, so the server keeps the
+            // role's current 2FA setting.
+            if (twoFactorType.HasValue)
+            {
+                request.TwoFactorEnabled = twoFactorType != 0;
+                request.TwoFactorType = (TwoFactorAuthType)twoFactorType.Value;
+            }
 
             var response = await RetryHelper.ExecuteWithRetryAsync(async () =>
                 await _grpcClient.UpdateOrganizationRoleAsync(

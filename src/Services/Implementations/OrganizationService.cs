@@ -205,18 +205,17 @@ public class OrganizationService : IOrganizationService
 			_logger.LogInformation("Обновление организации: {OrganizationId}",
 				organizationId);
 
-			// Null for twoFactorEnabled or twoFactorType is sent as false and Disabled, not left
-			// unset. An update that omits them therefore carries explicit "off" values to the
-			// server, whatever the server then does with them.
+			// A null twoFactorEnabled or twoFactorType leaves its optional field unset, so the
+			// server keeps the organization's current 2FA setting.
 			var request = new UpdateOrganizationRequest
 			{
 				OrganizationId = organizationId,
 				Code = code,
 				Name = name,
-				Description = description ?? string.Empty,
-				TwoFactorEnabled = twoFactorEnabled ?? false,
-				TwoFactorType = ConvertToProtoTwoFactorAuthType(twoFactorType ?? TwoFactorAuthType.Disabled)
+				Description = description ?? string.Empty
 			};
+			if (twoFactorEnabled.HasValue) request.TwoFactorEnabled = twoFactorEnabled.Value;
+			if (twoFactorType.HasValue) request.TwoFactorType = ConvertToProtoTwoFactorAuthType(twoFactorType.Value);
 
 			var response = await RetryHelper.ExecuteWithRetryAsync(
 				async () => await _grpcClient.UpdateOrganizationAsync(

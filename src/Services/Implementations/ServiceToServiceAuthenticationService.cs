@@ -48,16 +48,18 @@ public class ServiceToServiceAuthenticationService : IServiceToServiceAuthentica
     {
         var config = _options.Value;
 
-        // 1. Проверяем кэшированный токен
-        if (!string.IsNullOrEmpty(_currentServiceToken))
+        // 1. Проверяем кэшированный токен. It is read once, because RefreshServiceTokenNowAsync
+        // may clear the field between the check and the return.
+        var cachedToken = _currentServiceToken;
+        if (!string.IsNullOrEmpty(cachedToken))
         {
             // Проверяем, не истекает ли токен в ближайшие 5 минут
-            if (!IsTokenExpiringSoon(_currentServiceToken, TimeSpan.FromMinutes(5)))
+            if (!IsTokenExpiringSoon(cachedToken, TimeSpan.FromMinutes(5)))
             {
                 _logger.LogDebug(
                     "Using cached service token, expires at {ExpiresAt}",
                     _tokenExpiresAt);
-                return _currentServiceToken;
+                return cachedToken;
             }
             
             _logger.LogInformation(

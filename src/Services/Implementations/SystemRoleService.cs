@@ -243,18 +243,17 @@ public class SystemRoleService : ISystemRoleService
         {
             _logger.LogInformation("Обновление системной роли: {SystemRoleId}", systemRoleId);
 
-            // Every optional field is sent with a default when null: false, enum value 0 and 0
-            // days. The server therefore receives explicit values, not "unchanged", for any 2FA
-            // argument left out.
+            // A null 2FA argument leaves its optional field unset, so the server keeps the role's
+            // current value.
             var request = new UpdateSystemRoleRequest
             {
                 RoleId = systemRoleId,
                 Name = name ?? string.Empty,
-                Description = description ?? string.Empty,
-                TwoFactorEnabled = twoFactorEnabled ?? false,
-                TwoFactorType = (AuthServer.Contracts.TwoFactorAuthType)(twoFactorType ?? 0),
-                TwoFactorPeriodDays = twoFactorPeriodDays ?? 0
+                Description = description ?? string.Empty
             };
+            if (twoFactorEnabled.HasValue) request.TwoFactorEnabled = twoFactorEnabled.Value;
+            if (twoFactorType.HasValue) request.TwoFactorType = (AuthServer.Contracts.TwoFactorAuthType)twoFactorType.Value;
+            if (twoFactorPeriodDays.HasValue) request.TwoFactorPeriodDays = twoFactorPeriodDays.Value;
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.UpdateSystemRoleAsync(

@@ -69,13 +69,11 @@ public class DepartmentServiceImpl : DepartmentService.DepartmentServiceBase
         {
             return Task.FromResult(new UpdateDepartmentResponse { Success = false, Message = "Department not found" });
         }
-        if (string.IsNullOrWhiteSpace(request.Code) || string.IsNullOrWhiteSpace(request.Name))
+        // An empty code or name keeps the stored one.
+        var code = request.Code == "" ? department.Code : request.Code;
+        if (CodeTaken(department.OrganizationId, code, department.Id))
         {
-            return Task.FromResult(new UpdateDepartmentResponse { Success = false, Message = "Code and name are required" });
-        }
-        if (CodeTaken(department.OrganizationId, request.Code, department.Id))
-        {
-            return Task.FromResult(new UpdateDepartmentResponse { Success = false, Message = $"Department code '{request.Code}' is taken" });
+            return Task.FromResult(new UpdateDepartmentResponse { Success = false, Message = $"Department code '{code}' is taken" });
         }
         if (request.ParentDepartmentId != "")
         {
@@ -90,9 +88,10 @@ public class DepartmentServiceImpl : DepartmentService.DepartmentServiceBase
             }
         }
 
-        // Every field the request carries is written; an empty parent makes it a root department.
-        department.Code = request.Code;
-        department.Name = request.Name;
+        // Every other field the request carries is written; an empty parent makes it a root
+        // department.
+        department.Code = code;
+        if (request.Name != "") department.Name = request.Name;
         department.Description = request.Description;
         department.ParentDepartmentId = request.ParentDepartmentId;
         department.DisplayOrder = request.DisplayOrder;

@@ -49,8 +49,9 @@ public class OrganizationRoleServiceImpl : OrganizationRoleService.OrganizationR
         if (request.Name != "") role.Name = request.Name;
         if (request.Description != "") role.Description = request.Description;
         var details = _store.RoleDetails[role.Id];
-        details.TwoFactorEnabled = request.TwoFactorEnabled;
-        details.TwoFactorType = request.TwoFactorType;
+        // A 2FA setting left unset keeps the stored one.
+        if (request.HasTwoFactorEnabled) details.TwoFactorEnabled = request.TwoFactorEnabled;
+        if (request.HasTwoFactorType) details.TwoFactorType = request.TwoFactorType;
         details.TwoFactorPeriodDays = request.TwoFactorPeriodDays;
         return Task.FromResult(new UpdateOrganizationRoleResponse { Success = true, Message = "Organization role updated", Role = role });
     }

@@ -72,7 +72,11 @@ public class OrganizationServiceImpl : OrganizationService.OrganizationServiceBa
         organization.Code = request.Code;
         organization.Name = request.Name;
         organization.Description = request.Description;
-        _store.OrganizationTwoFactors[organization.Id] = new OrganizationTwoFactor(request.TwoFactorEnabled, request.TwoFactorType);
+        // A 2FA field left unset keeps the stored value.
+        var twoFactor = _store.OrganizationTwoFactors[organization.Id];
+        _store.OrganizationTwoFactors[organization.Id] = new OrganizationTwoFactor(
+            request.HasTwoFactorEnabled ? request.TwoFactorEnabled : twoFactor.Enabled,
+            request.HasTwoFactorType ? request.TwoFactorType : twoFactor.Type);
         return Task.FromResult(new UpdateOrganizationResponse { Success = true, Message = "Organization updated", Organization = organization.Clone() });
     }
 

@@ -66,9 +66,10 @@ public class SystemRoleServiceImpl : SystemRoleService.SystemRoleServiceBase
         if (request.Name != "") role.Name = request.Name;
         if (request.Description != "") role.Description = request.Description;
         var details = _store.RoleDetails[role.Id];
-        details.TwoFactorEnabled = request.TwoFactorEnabled;
-        details.TwoFactorType = request.TwoFactorType;
-        details.TwoFactorPeriodDays = request.TwoFactorPeriodDays;
+        // A 2FA field left unset keeps the stored value.
+        if (request.HasTwoFactorEnabled) details.TwoFactorEnabled = request.TwoFactorEnabled;
+        if (request.HasTwoFactorType) details.TwoFactorType = request.TwoFactorType;
+        if (request.HasTwoFactorPeriodDays) details.TwoFactorPeriodDays = request.TwoFactorPeriodDays;
         return Task.FromResult(new UpdateSystemRoleResponse { Success = true, Message = "System role updated", Role = role });
     }
 
