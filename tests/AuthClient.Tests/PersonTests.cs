@@ -15,7 +15,8 @@ public class PersonTests : IClassFixture<StandInServer>
         using var provider = _server.CreateClient();
         var persons = StandInServer.Get<IPersonService>(provider);
         var user = await StandInServer.Get<IUserRegistrationService>(provider).RegisterUserAsync("ivanov", "i@x", "Secret#123");
-        var birth = new DateTime(1990, 5, 17, 0, 0, 0, DateTimeKind.Utc);
+        // A plain date stays that calendar day, though the tests run ahead of UTC (test.runsettings).
+        var birth = new DateTime(1990, 5, 17);
 
         var created = await persons.CreatePersonAsync("Ivan", "Ivanov", birthDate: birth, gender: Gender.Male, userId: user.User!.Id);
         Assert.True(created.Success, created.Message);

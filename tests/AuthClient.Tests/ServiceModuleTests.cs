@@ -62,6 +62,9 @@ public class ServiceModuleTests : IClassFixture<StandInServer>
         var updated = (await modules.UpdateServiceModuleLinkAsync(link.Id, "custom", isEnabled: false)).Link!;
         Assert.Equal(("custom", false, 7, "My reports"), (updated.LinkType, updated.IsEnabled, updated.DisplayOrder, updated.CustomName));
         Assert.False((await modules.GetServiceModuleLinkAsync(link.Id)).Link!.IsEnabled);
+        // The arguments left out keep the stored link type, description and parameters.
+        updated = (await modules.UpdateServiceModuleLinkAsync(link.Id, isEnabled: false)).Link!;
+        Assert.Equal(("custom", "Linked", "{\"a\":1}"), (updated.LinkType, updated.Description, updated.Parameters));
         Assert.Empty((await modules.GetServiceModulesByServiceAsync(host.Id)).Modules);
         Assert.Empty((await modules.ListServiceModuleLinksAsync(module.Id)).Links);
         var inactiveToo = await modules.ListServiceModuleLinksAsync(module.Id, activeOnly: false);

@@ -80,7 +80,8 @@ public class UserTests : IClassFixture<StandInServer>
         Assert.Null((await profiles.GetProfileAsync(userId)).Profile!.Person);
 
         // Null strings are part of the input: they must travel as empty strings.
-        var birthDate = new DateTime(1990, 5, 17, 0, 0, 0, DateTimeKind.Utc);
+        // A plain date stays that calendar day, though the tests run ahead of UTC (test.runsettings).
+        var birthDate = new DateTime(1990, 5, 17);
         var updated = await profiles.UpdateProfileAsync(userId,
             new PersonProfile { FirstName = "Judy", LastName = null, BirthDate = birthDate, Gender = Gender.Female });
         Assert.True(updated.Success, updated.Message);

@@ -41,7 +41,8 @@ public class AuthMappingProfile : CommonMappingProfile
             .ForMember(dest => dest.Status, opt => opt.MapFrom(src => (TelegramAccountStatus)src.Status));
 
         // Client profile to contract: a protobuf string setter rejects null, so null strings are
-        // sent as "" and a null birth date as 0.
+        // sent as "" and a null birth date as 0. The birth date is a calendar date, so its clock
+        // time is taken as UTC whatever its kind, and no time zone moves it to another day.
         CreateMap<PersonProfile, PersonProfileDto>()
             .ForMember(dest => dest.FirstName, opt => opt.MapFrom(src => src.FirstName ?? string.Empty))
             .ForMember(dest => dest.LastName, opt => opt.MapFrom(src => src.LastName ?? string.Empty))
@@ -50,7 +51,8 @@ public class AuthMappingProfile : CommonMappingProfile
             .ForMember(dest => dest.Email, opt => opt.MapFrom(src => src.Email ?? string.Empty))
             .ForMember(dest => dest.Gender, opt => opt.MapFrom(src => (int)src.Gender))
             .ForMember(dest => dest.BirthDate,
-                opt => opt.ConvertUsing<DateTime?>(new NullableDateTimeToUnixTimestampConverter(), src => src.BirthDate));
+                opt => opt.ConvertUsing<DateTime?>(new NullableDateTimeToUnixTimestampConverter(),
+                    src => src.BirthDate.HasValue ? DateTime.SpecifyKind(src.BirthDate.Value, DateTimeKind.Utc) : null));
 
         // Пользователи Telegram
         MapNullableUnixTimestamp(

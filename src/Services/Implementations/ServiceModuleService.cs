@@ -570,7 +570,7 @@ namespace AuthClient.Services.Implementations
             CancellationToken cancellationToken = default)
         {
             // Updating a link also takes two remote calls. The current link is read first, so that
-            // an omitted isEnabled can keep its present value.
+            // omitted arguments keep their present values.
             try
             {
                 _logger.LogInformation("Обновление связи модуль-сервис: linkId={LinkId}", linkId);
@@ -601,16 +601,15 @@ namespace AuthClient.Services.Implementations
                     };
                 }
                 
-                // Only IsEnabled falls back to the stored value when the argument is null. A null
-                // linkType, customDescription or configuration is sent as an empty string. For
-                // example, passing only isEnabled=false sends empty LinkType, Description and
-                // Parameters together with IsEnabled=false.
+                // A null argument falls back to the stored value. For example, passing only
+                // isEnabled=false sends the link's current LinkType, Description and Parameters
+                // together with IsEnabled=false.
                 var request = new UpdateServiceModuleLinkRequest
                 {
                     LinkId = linkId,
-                    LinkType = linkType ?? string.Empty,
-                    Description = customDescription ?? string.Empty,
-                    Parameters = configuration ?? string.Empty,
+                    LinkType = linkType ?? getResponse.Link.LinkType,
+                    Description = customDescription ?? getResponse.Link.Description,
+                    Parameters = configuration ?? getResponse.Link.Parameters,
                     IsEnabled = isEnabled ?? getResponse.Link.IsEnabled
                 };
 
