@@ -126,7 +126,7 @@ public class RegistrationService : IRegistrationService
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.SubmitAsync(grpcRequest, headers, deadline: DateTime.UtcNow.Add(_options.OperationTimeout), cancellationToken: cancellationToken),
                 _options.Retry,
-                ex => RetryHelper.ShouldRetryNonIdempotentGrpcError(ex as RpcException),
+                RetryHelper.ShouldRetryNonIdempotentGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
             return new AuthClient.Models.Responses.RegistrationResult
