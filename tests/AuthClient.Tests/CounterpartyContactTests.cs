@@ -27,6 +27,9 @@ public class CounterpartyContactTests : IClassFixture<StandInServer>
         Assert.False((await contacts.GetCounterpartyContactAsync(ivan.Id)).Contact!.IsPrimary);
         Assert.True((await contacts.SetPrimaryContactAsync(ivan.Id)).Success);
         Assert.Equal(ivan.Id, (await contacts.GetPrimaryContactAsync(counterpartyId)).Contact!.Id);
+        // An update that leaves the flags out keeps them.
+        await contacts.UpdateCounterpartyContactAsync(ivan.Id, title: "CFO and COO");
+        Assert.Equal(ivan.Id, (await contacts.GetPrimaryContactAsync(counterpartyId)).Contact!.Id);
         Assert.False((await contacts.GetPrimaryContactAsync(Guid.NewGuid().ToString())).Success);
 
         var outdated = (await contacts.MarkAsOutdatedAsync(anna.Id, "org-2", "left the company")).Contact!;

@@ -220,9 +220,8 @@ public class CounterpartyContactService : ICounterpartyContactService
         {
             _logger.LogInformation("Обновление контакта контрагента: {ContactId}", contactId);
 
-            // Every unset optional is sent as an empty string, false or 0, so the request cannot
-            // tell "leave unchanged" apart from "clear" or "set to false"; passing isPrimary =
-            // null sends the same value as isPrimary = false.
+            // Every unset optional string is sent as an empty string. The flags, date and order
+            // are optional fields, left unset when null, so the server keeps their values.
             var request = new UpdateCounterpartyContactRequest
             {
                 Id = contactId,
@@ -232,17 +231,17 @@ public class CounterpartyContactService : ICounterpartyContactService
                 PersonId = personId ?? string.Empty,
                 Title = title ?? string.Empty,
                 Address = address ?? string.Empty,
-                IsPrimary = isPrimary ?? false,
                 Responsibility = responsibility ?? string.Empty,
                 Languages = languages ?? string.Empty,
                 TimeZone = timeZone ?? string.Empty,
                 AdditionalInfo = additionalInfo ?? string.Empty,
                 Notes = notes ?? string.Empty,
-                LastContactDate = lastContactDate.HasValue ? new DateTimeOffset(lastContactDate.Value).ToUnixTimeSeconds() : 0,
-                DisplayOrder = displayOrder ?? 0,
-                IsMarkedAsOutdated = isMarkedAsOutdated ?? false,
                 OutdatedReason = outdatedReason ?? string.Empty
             };
+            if (isPrimary.HasValue) request.IsPrimary = isPrimary.Value;
+            if (lastContactDate.HasValue) request.LastContactDate = new DateTimeOffset(lastContactDate.Value).ToUnixTimeSeconds();
+            if (displayOrder.HasValue) request.DisplayOrder = displayOrder.Value;
+            if (isMarkedAsOutdated.HasValue) request.IsMarkedAsOutdated = isMarkedAsOutdated.Value;
 
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.UpdateCounterpartyContactAsync(

@@ -61,8 +61,8 @@ public class CounterpartyContactServiceImpl : CounterpartyContactService.Counter
             return Task.FromResult(NotFound(request.Id));
         }
 
-        // Non-empty strings replace the stored values; flags, order and date are taken as sent,
-        // since the client cannot say "unchanged" for them.
+        // Non-empty strings replace the stored values; flags, order and date replace them when
+        // set.
         contact.Name = Keep(contact.Name, request.Name);
         contact.DepartmentId = Keep(contact.DepartmentId, request.DepartmentId);
         contact.EmployeeContactId = Keep(contact.EmployeeContactId, request.EmployeeContactId);
@@ -75,10 +75,10 @@ public class CounterpartyContactServiceImpl : CounterpartyContactService.Counter
         contact.AdditionalInfo = Keep(contact.AdditionalInfo, request.AdditionalInfo);
         contact.Notes = Keep(contact.Notes, request.Notes);
         contact.OutdatedReason = Keep(contact.OutdatedReason, request.OutdatedReason);
-        contact.IsPrimary = request.IsPrimary;
-        contact.LastContactDate = request.LastContactDate;
-        contact.DisplayOrder = request.DisplayOrder;
-        contact.IsMarkedAsOutdated = request.IsMarkedAsOutdated;
+        if (request.HasIsPrimary) contact.IsPrimary = request.IsPrimary;
+        if (request.HasLastContactDate) contact.LastContactDate = request.LastContactDate;
+        if (request.HasDisplayOrder) contact.DisplayOrder = request.DisplayOrder;
+        if (request.HasIsMarkedAsOutdated) contact.IsMarkedAsOutdated = request.IsMarkedAsOutdated;
         if (contact.IsPrimary)
         {
             MakeOnlyPrimary(contact);
