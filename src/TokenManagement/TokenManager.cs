@@ -1,9 +1,9 @@
 using AuthClient.Interfaces;
-using AuthClient.Logger;
 using AuthClient.Models.Auth;
 using AuthClient.Utilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 
@@ -15,7 +15,7 @@ namespace AuthClient.TokenManagement;
 public class TokenManager : ITokenManager, IDisposable
 {
     private readonly ITokenStore _tokenStore;
-    private readonly ILogHelper<TokenManager> _logger;
+    private readonly ILogger<TokenManager> _logger;
     /// <summary>
     /// Initial and maximum count of 1, so at most one caller holds it at a time.
     /// </summary>
@@ -44,7 +44,7 @@ public class TokenManager : ITokenManager, IDisposable
     /// <param name="configuration">Configuration</param>
     public TokenManager(
         ITokenStore tokenStore,
-        ILogHelper<TokenManager> logger,
+        ILogger<TokenManager> logger,
         IConfiguration configuration,
         IServiceProvider serviceProvider)
     {
@@ -75,9 +75,7 @@ public class TokenManager : ITokenManager, IDisposable
 
         try
         {
-            var authData = await this._tokenStore.GetKeysAsync();
-
-            return authData;
+            return await this._tokenStore.GetKeysAsync();
         }
         catch (Exception ex)
         {
