@@ -50,8 +50,7 @@ public static class CryptographyHelper
         aes.Padding = PaddingMode.PKCS7;
 
         // Создаём ключ
-        var key = DeriveKey(password, salt);
-        aes.Key = key;
+        aes.Key = DeriveKey(password, salt);
         aes.IV = iv;
 
         // Шифруем
@@ -105,8 +104,7 @@ public static class CryptographyHelper
         aes.Padding = PaddingMode.PKCS7;
 
         // Создаём ключ
-        var key = DeriveKey(password, salt);
-        aes.Key = key;
+        aes.Key = DeriveKey(password, salt);
         aes.IV = iv;
 
         // Расшифровываем

@@ -502,14 +502,12 @@ public class UserRegistrationService : IUserRegistrationService
         catch (OperationCanceledException)
         {
             _logger.LogWarning("Получение списка пользователей отменено");
-            var result = UserListResult.CreateError("Операция была отменена", "OPERATION_CANCELLED") as UserListResult;
-            return result ?? new UserListResult { Success = false, Message = "Операция была отменена" };
+            return UserListResult.CreateError("Операция была отменена", "OPERATION_CANCELLED");
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Неожиданная ошибка при получении списка пользователей");
-            var result = UserListResult.CreateError("Произошла неожиданная ошибка при получении списка пользователей", "UNEXPECTED_ERROR", ex.Message) as UserListResult;
-            return result ?? new UserListResult { Success = false, Message = "Неожиданная ошибка" };
+            return UserListResult.CreateError("Произошла неожиданная ошибка при получении списка пользователей", "UNEXPECTED_ERROR", ex.Message);
         }
     }
 
@@ -578,14 +576,12 @@ public class UserRegistrationService : IUserRegistrationService
         }
 
         // Fallback для случая, если метод не найден
-        var result = new TResult
+        return new TResult
         {
             Success = false,
             Message = message,
             ErrorCode = errorCode,
             ErrorDetails = ex.Status.Detail
         };
-
-        return result;
     }
 }
