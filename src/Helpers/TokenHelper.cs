@@ -37,8 +37,7 @@ public static class TokenHelper
     /// </summary>
     public static string? GetClaimValue(string token, string claimType)
     {
-        var principal = GetClaimsFromToken(token);
-        return principal?.FindFirst(claimType)?.Value;
+        return GetClaimsFromToken(token)?.FindFirst(claimType)?.Value;
     }
 
     /// <summary>
@@ -47,7 +46,7 @@ public static class TokenHelper
     public static string? GetUserIdFromToken(string token)
     {
         // The first claim type found wins, in the order listed.
-        return GetClaimValue(token, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier") ??
+        return GetClaimValue(token, ClaimTypes.NameIdentifier) ??
                GetClaimValue(token, "sub") ??
                GetClaimValue(token, "user_id");
     }
@@ -57,7 +56,7 @@ public static class TokenHelper
     /// </summary>
     public static string? GetUsernameFromToken(string token)
     {
-        return GetClaimValue(token, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name") ??
+        return GetClaimValue(token, ClaimTypes.Name) ??
                GetClaimValue(token, "username") ??
                GetClaimValue(token, "preferred_username");
     }
@@ -124,8 +123,7 @@ public static class TokenHelper
         if (string.IsNullOrWhiteSpace(token))
             return false;
 
-        var parts = token.Split('.');
-        return parts.Length == 3;
+        return token.Split('.').Length == 3;
     }
 
     /// <summary>
@@ -139,7 +137,7 @@ public static class TokenHelper
 
         // Union and Distinct drop duplicate values. A value holding several space-separated names
         // stays a single entry.
-        return principal.FindAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")
+        return principal.FindAll(ClaimTypes.Role)
             .Union(principal.FindAll("role"))
             .Union(principal.FindAll("roles"))
             .Select(c => c.Value)
