@@ -6,7 +6,6 @@ using static AuthClient.Models.Organization.UserAssignmentType;
 using static AuthClient.Models.Registration.RegistrationSource;
 using static AuthClient.Models.Registration.RegistrationStatus;
 using static AuthClient.Models.Counterparty.CounterpartyType;
-using ModelRegistrationStatus = AuthClient.Models.Registration.RegistrationStatus;
 using TwoFactorAuthType = AuthClient.Models.Common.TwoFactorAuthType;
 using TwoFactorProviderType = AuthClient.Models.Common.TwoFactorProviderType;
 using ServiceStatus = AuthClient.Models.Common.ServiceStatus;
@@ -203,34 +202,31 @@ public static class EnumMappingExtensions
     // RegistrationStatus
     // ==========================================
 
-    public static ModelRegistrationStatus ToClientEnum(this ContractsRegistrationStatus protoEnum)
+    public static RegistrationStatus ToClientEnum(this ContractsRegistrationStatus protoEnum)
     {
         // Unmatched contract values map to Pending, so an unrecognised status reads as still
         // awaiting a decision.
         return protoEnum switch
         {
-            ContractsRegistrationStatus.Pending => ModelRegistrationStatus.Pending,
-            ContractsRegistrationStatus.Approved => ModelRegistrationStatus.Approved,
-            ContractsRegistrationStatus.Rejected => ModelRegistrationStatus.Rejected,
-            ContractsRegistrationStatus.Cancelled => ModelRegistrationStatus.Cancelled,
-            ContractsRegistrationStatus.Expired => ModelRegistrationStatus.Expired,
-            _ => ModelRegistrationStatus.Pending
+            ContractsRegistrationStatus.Pending => RegistrationStatus.Pending,
+            ContractsRegistrationStatus.Approved => RegistrationStatus.Approved,
+            ContractsRegistrationStatus.Rejected => RegistrationStatus.Rejected,
+            ContractsRegistrationStatus.Cancelled => RegistrationStatus.Cancelled,
+            ContractsRegistrationStatus.Expired => RegistrationStatus.Expired,
+            _ => RegistrationStatus.Pending
         };
     }
 
-    /// <summary>
-    /// RegistrationStatus and ModelRegistrationStatus name the same client type here.
-    /// </summary>
     public static ContractsRegistrationStatus ToProtoEnum(this RegistrationStatus clientEnum)
     {
         // Unmatched client values are sent as Pending.
         return clientEnum switch
         {
-            ModelRegistrationStatus.Pending => ContractsRegistrationStatus.Pending,
-            ModelRegistrationStatus.Approved => ContractsRegistrationStatus.Approved,
-            ModelRegistrationStatus.Rejected => ContractsRegistrationStatus.Rejected,
-            ModelRegistrationStatus.Cancelled => ContractsRegistrationStatus.Cancelled,
-            ModelRegistrationStatus.Expired => ContractsRegistrationStatus.Expired,
+            RegistrationStatus.Pending => ContractsRegistrationStatus.Pending,
+            RegistrationStatus.Approved => ContractsRegistrationStatus.Approved,
+            RegistrationStatus.Rejected => ContractsRegistrationStatus.Rejected,
+            RegistrationStatus.Cancelled => ContractsRegistrationStatus.Cancelled,
+            RegistrationStatus.Expired => ContractsRegistrationStatus.Expired,
             _ => ContractsRegistrationStatus.Pending
         };
     }

@@ -104,7 +104,7 @@ public class TokenValidationService : ITokenValidationService
             // error result, distinct from a successful check that denies the permission.
             if (!response.Success)
             {
-                return PermissionCheckResult.CreateError(response.Message, "PERMISSION_CHECK_FAILED");
+                return PermissionCheckResult.CreateError(response.Message, ErrorCodes.PermissionCheckFailed);
             }
 
             return response.HasPermission
@@ -143,7 +143,7 @@ public class TokenValidationService : ITokenValidationService
 
             if (!response.Success)
             {
-                return UserServicesResult.CreateError(response.Message, "GET_USER_SERVICES_FAILED");
+                return UserServicesResult.CreateError(response.Message, ErrorCodes.GetUserServicesFailed);
             }
 
             var services = response.Services.Select(item => new UserServiceAccess
@@ -191,7 +191,7 @@ public class TokenValidationService : ITokenValidationService
 
             if (!response.Success)
             {
-                return TokenInfoResult.CreateError(response.Message, "GET_TOKEN_INFO_FAILED");
+                return TokenInfoResult.CreateError(response.Message, ErrorCodes.GetTokenInfoFailed);
             }
 
             var tokenInfo = new TokenInfo
