@@ -153,18 +153,19 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ICounterpartyContactService, CounterpartyContactService>();
         services.AddScoped<IAccessLogService, AccessLogService>();
         
-        // ✅ S2S Authentication сервис (SINGLETON)
+        // S2S Authentication сервис (SINGLETON)
         services.AddSingleton<IServiceToServiceAuthenticationService, ServiceToServiceAuthenticationService>();
         
-        // ✅ S2S Authentication HTTP message handler (будет добавлен ко всем HTTP клиентам)
+        // S2S Authentication HTTP message handler (будет добавлен ко всем HTTP клиентам, кроме клиента AuthService)
         services.AddTransient<ServiceToServiceAuthHandler>();
         
-        // ✅ Circuit Breaker Authentication HTTP message handler
+        // Circuit Breaker Authentication HTTP message handler
         services.AddTransient<CircuitBreakerAuthHandler>();
 
         // Регистрируем gRPC клиенты
         RegisterGrpcClient<AuthServer.Contracts.AuthService.AuthServiceClient>(services);
-        // Every client shares the same ServerUrl address and the same handler chain added below.
+        // Every client shares the same ServerUrl address and the handler chain added below; the
+        // AuthService client's chain has no S2S handler.
         RegisterGrpcClient<AuthServer.Contracts.UserService.UserServiceClient>(services);
         RegisterGrpcClient<AuthServer.Contracts.TelegramService.TelegramServiceClient>(services);
         RegisterGrpcClient<AuthServer.Contracts.RegistrationService.RegistrationServiceClient>(services);
@@ -183,7 +184,7 @@ public static class ServiceCollectionExtensions
         RegisterGrpcClient<AuthServer.Contracts.CounterpartyContactService.CounterpartyContactServiceClient>(services);
         RegisterGrpcClient<AuthServer.Contracts.AccessLogService.AccessLogServiceClient>(services);
         
-        // ✅ Унифицированная автоматическая интеграция S2S аутентификации с ВСЕМИ HTTP клиентами
+        // Унифицированная автоматическая интеграция S2S аутентификации с HTTP клиентами (кроме клиента AuthService)
         services.ConfigureAll<HttpClientFactoryOptions>(factoryOptions =>
         {
             // Проверяем, не добавлен ли уже обработчик (избегаем двойной регистрации)

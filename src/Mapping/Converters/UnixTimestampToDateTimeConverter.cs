@@ -3,7 +3,7 @@ using AutoMapper;
 namespace AuthClient.Mapping.Converters;
 
 /// <summary>
-/// Unix时间戳到DateTime的转换器
+/// Конвертер Unix timestamp в DateTime
 /// </summary>
 public class UnixTimestampToDateTimeConverter : IValueConverter<long, DateTime>
 {
@@ -25,7 +25,7 @@ public class UnixTimestampToDateTimeConverter : IValueConverter<long, DateTime>
 }
 
 /// <summary>
-/// Unix时间戳到可空DateTime的转换器
+/// Конвертер Unix timestamp в nullable DateTime
 /// </summary>
 public class UnixTimestampToNullableDateTimeConverter : IValueConverter<long, DateTime?>
 {
@@ -44,7 +44,7 @@ public class UnixTimestampToNullableDateTimeConverter : IValueConverter<long, Da
 }
 
 /// <summary>
-/// DateTime到Unix时间戳的转换器
+/// Конвертер DateTime в Unix timestamp
 /// </summary>
 public class DateTimeToUnixTimestampConverter : IValueConverter<DateTime, long>
 {
@@ -64,7 +64,7 @@ public class DateTimeToUnixTimestampConverter : IValueConverter<DateTime, long>
 }
 
 /// <summary>
-/// 可空DateTime到Unix时间戳的转换器
+/// Конвертер nullable DateTime в Unix timestamp
 /// </summary>
 public class NullableDateTimeToUnixTimestampConverter : IValueConverter<DateTime?, long>
 {
@@ -82,7 +82,7 @@ public class NullableDateTimeToUnixTimestampConverter : IValueConverter<DateTime
 }
 
 /// <summary>
-/// 字符串到可空字符串的转换器 (处理空字符串)
+/// Конвертер строки в nullable строку (пустая строка становится null)
 /// </summary>
 public class EmptyStringToNullConverter : IValueConverter<string?, string?>
 {
@@ -93,7 +93,7 @@ public class EmptyStringToNullConverter : IValueConverter<string?, string?>
 }
 
 /// <summary>
-/// 可空字符串到字符串的转换器 (null转空字符串)
+/// Конвертер nullable строки в строку (null становится пустой строкой)
 /// </summary>
 public class NullToEmptyStringConverter : IValueConverter<string?, string>
 {

@@ -10,8 +10,8 @@ using System.Text.Json;
 namespace AuthClient.Services.Implementations;
 
 /// <summary>
-/// 基于系统密钥库的令牌存储实现
-/// 注意：此实现依赖于操作系统的密钥库服务
+/// Хранилище токенов на основе системного хранилища ключей
+/// Внимание: реализация зависит от службы хранилища ключей операционной системы
 /// </summary>
 public class SystemKeyStoreTokenStorage : ITokenStorage
 {
@@ -27,7 +27,7 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
     {
         _options = options?.Value ?? throw new ArgumentNullException(nameof(options));
 
-        // 检查平台支持
+        // Проверяем поддержку платформы
         if (!IsPlatformSupported())
         {
             throw new TokenStorageException("System key store is not supported on this platform");
@@ -50,10 +50,10 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
 
             await Task.Run(() =>
             {
-                // 保存令牌数据
+                // Сохраняем данные токенов
                 SaveToKeyStore(key, json);
 
-                // 保存当前用户标识
+                // Сохраняем идентификатор текущего пользователя
                 var currentUserKey = GetCurrentUserKey();
                 // The current-user entry stores an empty string for anonymous tokens, which
                 // GetTokensAsync later resolves back to the shared key.
@@ -70,13 +70,13 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
     {
         try
         {
-            // 获取当前用户ID
+            // Получаем ID текущего пользователя
             var currentUserKey = GetCurrentUserKey();
             // Reading takes two key-store calls: first the current user ID, then the token entry
             // keyed by that ID.
             var currentUserId = await Task.Run(() => ReadFromKeyStore(currentUserKey), cancellationToken).ConfigureAwait(false);
 
-            // 使用当前用户ID构建令牌键
+            // Строим ключ токенов по ID текущего пользователя
             if (string.IsNullOrEmpty(currentUserId))
             {
                 currentUserId = string.Empty;
@@ -102,7 +102,7 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
 
     public async Task UpdateTokensAsync(AuthTokens tokens, CancellationToken cancellationToken = default)
     {
-        // 对于系统密钥库，更新和保存的实现是相同的
+        // Для системного хранилища ключей обновление и сохранение реализованы одинаково
         await SaveTokensAsync(tokens, cancellationToken).ConfigureAwait(false);
     }
 
@@ -112,22 +112,22 @@ public class SystemKeyStoreTokenStorage : ITokenStorage
         {
             await Task.Run(() =>
             {
-                // 获取当前用户ID
+                // Получаем ID текущего пользователя
                 var currentUserKey = GetCurrentUserKey();
                 var currentUserId = ReadFromKeyStore(currentUserKey);
 
-                // 删除当前用户的令牌数据
+                // Удаляем данные токенов текущего пользователя
                 if (!string.IsNullOrEmpty(currentUserId))
                 {
                     var tokenKey = GetTokenKey(currentUserId);
                     DeleteFromKeyStore(tokenKey);
                 }
 
-                // 删除匿名用户的令牌数据
+                // Удаляем данные токенов анонимного пользователя
                 var anonymousKey = GetTokenKey(string.Empty);
                 DeleteFromKeyStore(anonymousKey);
 
-                // 删除当前用户标识
+                // Удаляем идентификатор текущего пользователя
                 DeleteFromKeyStore(currentUserKey);
             }, cancellationToken).ConfigureAwait(false);
         }

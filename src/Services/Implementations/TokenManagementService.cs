@@ -1,4 +1,3 @@
-// File: DordeMex.AuthClient/Services/Implementations/TokenManagementService.cs
 using AutoMapper;
 using Grpc.Core;
 using AuthClient.Configuration;

@@ -143,7 +143,7 @@ public class TokenRefreshService : ITokenRefreshService, IHostedService
             AuthenticationResult? refreshResult = null;
             Exception? lastException = null;
 
-            // Implement retry logic here for refresh service
+            // Retry logic for the refresh service: up to MaxRefreshAttempts attempts
             for (int attempt = 1; attempt <= _options.TokenRefresh.MaxRefreshAttempts; attempt++)
             {
                 try
