@@ -73,7 +73,7 @@ public class PersonService : IPersonService
                 LastName = lastName,
                 MiddleName = middleName ?? string.Empty,
                 BirthDate = birthDate.HasValue ? new DateTimeOffset(DateTime.SpecifyKind(birthDate.Value, DateTimeKind.Utc)).ToUnixTimeSeconds() : 0,
-                Gender = (int)(gender ?? 0),
+                Gender = (int)(gender ?? Gender.NotSpecified),
                 Email = email ?? string.Empty,
                 Phone = phone ?? string.Empty,
                 UserId = userId ?? string.Empty,

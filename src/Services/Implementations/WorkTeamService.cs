@@ -394,7 +394,7 @@ public class WorkTeamService : IWorkTeamService
             // The list responses are mapped without checking a Success flag, so the result always
             // reports Success true once the call returns. An empty list maps to an empty, non-null
             // list.
-            var workTeams = response.WorkTeams.Select(p => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(p)).ToList();
+            var workTeams = response.WorkTeams.Select(wt => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(wt)).ToList();
 
             _logger.LogInformation("Получено {Count} рабочих команд из {TotalCount}", workTeams.Count, response.TotalCount);
 
@@ -453,7 +453,7 @@ public class WorkTeamService : IWorkTeamService
 
             // This call takes no paging arguments. Page and PageSize are whatever the server
             // returns for it.
-            var workTeams = response.WorkTeams.Select(p => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(p)).ToList();
+            var workTeams = response.WorkTeams.Select(wt => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(wt)).ToList();
 
             _logger.LogInformation("Получено {Count} рабочих команд", workTeams.Count);
 
@@ -506,7 +506,7 @@ public class WorkTeamService : IWorkTeamService
                 ShouldRetryGrpcError,
                 cancellationToken).ConfigureAwait(false);
 
-            var workTeams = response.WorkTeams.Select(p => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(p)).ToList();
+            var workTeams = response.WorkTeams.Select(wt => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(wt)).ToList();
 
             _logger.LogInformation("Получено {Count} дочерних рабочих команд", workTeams.Count);
 
@@ -572,7 +572,7 @@ public class WorkTeamService : IWorkTeamService
             // The root team may be null even on success. The child list is always a list, empty
             // when the response has no children.
             var workTeam = response.WorkTeam != null ? _mapper.Map<Models.WorkTeam.WorkTeamInfo>(response.WorkTeam) : null;
-            var childWorkTeams = response.ChildWorkTeams.Select(p => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(p)).ToList();
+            var childWorkTeams = response.ChildWorkTeams.Select(wt => _mapper.Map<Models.WorkTeam.WorkTeamInfo>(wt)).ToList();
 
             _logger.LogInformation("Получена иерархия рабочей команды с {Count} дочерними", childWorkTeams.Count);
 
