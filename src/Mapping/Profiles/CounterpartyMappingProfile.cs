@@ -7,23 +7,23 @@ using System.Text.Json;
 namespace AuthClient.Mapping.Profiles;
 
 /// <summary>
-/// Profile de mapeamento entre CounterpartyDto (gRPC) e CounterpartyInfo (modelo cliente)
+/// Профиль маппинга между CounterpartyDto (gRPC) и CounterpartyInfo (клиентская модель)
 /// </summary>
 public class CounterpartyMappingProfile : Profile
 {
     /// <summary>
-    /// Construtor do profile de mapeamento
+    /// Конструктор профиля маппинга
     /// </summary>
     public CounterpartyMappingProfile()
     {
-        // Mapeamento de CounterpartyDto para CounterpartyInfo
+        // Маппинг CounterpartyDto в CounterpartyInfo
         CreateMap<CounterpartyDto, CounterpartyInfo>()
             .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.Id))
             .ForMember(dest => dest.LegalName, opt => opt.MapFrom(src =>
-                // Garantir que não seja nulo
+                // Гарантируем, что значение не null
                 string.IsNullOrEmpty(src.Name) ? string.Empty : src.Name))
             .ForMember(dest => dest.TradingName, opt => opt.MapFrom(src =>
-                // Garantir que não seja nulo
+                // Гарантируем, что значение не null
                 string.IsNullOrEmpty(src.ShortName) ? string.Empty : src.ShortName))
             .ForMember(dest => dest.Type, opt => opt.MapFrom(src =>
                 src.CounterpartyType.ToClientEnum()))
@@ -32,16 +32,16 @@ public class CounterpartyMappingProfile : Profile
             .ForMember(dest => dest.RegistrationNumber, opt => opt.MapFrom(src =>
                 string.IsNullOrEmpty(src.RegistrationNumber) ? null : src.RegistrationNumber))
             .ForMember(dest => dest.LegalAddress, opt => opt.MapFrom(src =>
-                // Garantir que não seja nulo
+                // Гарантируем, что значение не null
                 string.IsNullOrEmpty(src.LegalAddress) ? string.Empty : src.LegalAddress))
             .ForMember(dest => dest.Website, opt => opt.MapFrom(src =>
-                // Garantir que não seja nulo
+                // Гарантируем, что значение не null
                 string.IsNullOrEmpty(src.Website) ? string.Empty : src.Website))
             .ForMember(dest => dest.IsActive, opt => opt.MapFrom(src => src.IsActive))
             .ForMember(dest => dest.CreateDate, opt => opt.MapFrom(src => src.CreateDate.ToDateTime()))
             .ForMember(dest => dest.ModifyDate, opt => opt.MapFrom(src => src.ModifyDate.ToNullableDateTime()))
             
-            // Campos que usam padrões ou são preenchidos manualmente
+            // Поля со значениями по умолчанию или заполняемые вручную
             .ForMember(dest => dest.City, opt => opt.Ignore())
             .ForMember(dest => dest.Region, opt => opt.Ignore())
             .ForMember(dest => dest.PostalCode, opt => opt.Ignore())
@@ -54,7 +54,7 @@ public class CounterpartyMappingProfile : Profile
             // from the JSON that create and update send in additional_info.
             .AfterMap((src, dest) => ReadAdditionalInfo(src.AdditionalInfo, dest));
             
-        // Mapeamento de JurisdictionDataDto para JurisdictionData
+        // Маппинг JurisdictionDataDto в JurisdictionData
         CreateMap<JurisdictionDataDto, JurisdictionData>()
             .ForMember(dest => dest.Jurisdiction, opt => opt.MapFrom(src => src.Jurisdiction))
             .ForMember(dest => dest.TaxId, opt => opt.MapFrom(src => 

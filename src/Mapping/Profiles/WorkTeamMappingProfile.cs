@@ -6,7 +6,7 @@ using AuthServer.Contracts;
 namespace AuthClient.Mapping.Profiles;
 
 /// <summary>
-/// WorkTeam 对象映射配置 - 使用AutoMapper简化复杂的转换逻辑
+/// Конфигурация маппинга объектов WorkTeam - AutoMapper упрощает сложную логику преобразования
 /// </summary>
 public class WorkTeamMappingProfile : Profile
 {
@@ -18,7 +18,7 @@ public class WorkTeamMappingProfile : Profile
     /// </summary>
     public WorkTeamMappingProfile()
     {
-        // DTO -> 公开模型映射
+        // DTO -> маппинг в публичную модель
         CreateMap<WorkTeamDto, WorkTeamInfo>()
             .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.Id))
             .ForMember(dest => dest.Name, opt => opt.MapFrom(src => src.Name))

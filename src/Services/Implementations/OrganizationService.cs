@@ -73,8 +73,8 @@ public class OrganizationService : IOrganizationService
 			};
 
 			// The deadline is computed inside the lambda, so each retry attempt gets a fresh
-			// OperationTimeout window rather than sharing one. With a 10 s timeout and three
-			// attempts, the call can run for about 30 s plus backoff.
+			// OperationTimeout window rather than sharing one. Only Unavailable is retried, so a
+			// create that timed out is not sent again.
 			var response = await RetryHelper.ExecuteWithRetryAsync(
 				async () => await _grpcClient.CreateOrganizationAsync(
 					request,

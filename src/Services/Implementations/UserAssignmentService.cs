@@ -99,8 +99,8 @@ public class UserAssignmentService : IUserAssignmentService
 
             // The deadline is computed inside the lambda, so each retry attempt gets a fresh
             // OperationTimeout window instead of sharing one that has already partly run out. Only
-            // the errors accepted by ShouldRetryGrpcError are retried, and the same token stops
-            // both the waits between attempts and the call itself.
+            // Unavailable is retried, as the create may already have reached the server, and the
+            // same token stops both the waits between attempts and the call itself.
             var response = await RetryHelper.ExecuteWithRetryAsync(
                 async () => await _grpcClient.CreateUserAssignmentAsync(
                     request,
