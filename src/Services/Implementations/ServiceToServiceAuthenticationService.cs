@@ -243,10 +243,10 @@ public class ServiceToServiceAuthenticationService : IServiceToServiceAuthentica
                 return true; // Невалидный токен считаем истекшим
             }
 
-            var jsonToken = handler.ReadJwtToken(token);
+            var jwtToken = handler.ReadJwtToken(token);
             // With a 5-minute threshold, a token valid until 12:04 UTC counts as expiring soon at
             // 12:00 UTC.
-            return jsonToken.ValidTo - DateTime.UtcNow <= threshold;
+            return jwtToken.ValidTo - DateTime.UtcNow <= threshold;
         }
         catch (Exception ex)
         {

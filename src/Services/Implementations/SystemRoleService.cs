@@ -795,7 +795,7 @@ public class SystemRoleService : ISystemRoleService
     /// </summary>
     private Exception MapRpcException(RpcException ex)
     {
-        var exception = ex.StatusCode switch
+        return ex.StatusCode switch
         {
             StatusCode.PermissionDenied => AuthorizationException.InsufficientPermissions(),
             StatusCode.NotFound => new AuthClientException("Системная роль не найдена"),
@@ -806,8 +806,6 @@ public class SystemRoleService : ISystemRoleService
             StatusCode.Unauthenticated => new AuthenticationException("Требуется аутентификация"),
             _ => new ServerCommunicationException($"Ошибка сервера: {ex.Status.Detail}", ex)
         };
-
-        return exception;
     }
 
     #endregion
