@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 namespace AuthClient.Http;
 
 /// <summary>
-/// 服务到服务认证Handler - 为HTTP客户端自动添加服务认证头
+/// Handler аутентификации сервис-сервис - автоматически добавляет заголовки аутентификации сервиса в HTTP клиенты
 /// </summary>
 public class ServiceToServiceAuthHandler : DelegatingHandler
 {
@@ -36,7 +36,7 @@ public class ServiceToServiceAuthHandler : DelegatingHandler
             return await base.SendAsync(request, cancellationToken);
         }
 
-        // 跳过对AuthServer自身的调用 (避免循环认证)
+        // Пропускаем вызовы к самому AuthServer (избегаем циклической аутентификации)
         if (request.RequestUri?.Host == new Uri(_options.Value.ServerUrl).Host)
         {
             _logger.LogDebug("Skipping auth headers for request to AuthServer itself");
@@ -49,7 +49,7 @@ public class ServiceToServiceAuthHandler : DelegatingHandler
             var serviceToken = await _authService.GetServiceTokenAsync(cancellationToken);
             var requestId = Guid.NewGuid().ToString();
 
-            // 添加服务认证头
+            // Добавляем заголовки аутентификации сервиса
             if (!request.Headers.Contains("X-Service-Token"))
             {
                 request.Headers.TryAddWithoutValidation("X-Service-Token", serviceToken);
@@ -70,7 +70,7 @@ public class ServiceToServiceAuthHandler : DelegatingHandler
             // Any failure to get the token is logged and the request is still sent, possibly
             // without headers; the service that receives it decides how to respond.
             _logger.LogError(ex, "Failed to add service auth headers for request to {Url}", request.RequestUri);
-            // 继续发送请求，让服务端决定如何处理缺失的认证
+            // Продолжаем отправку запроса, сервер сам решает, как обработать отсутствие аутентификации
         }
 
         return await base.SendAsync(request, cancellationToken);

@@ -1276,7 +1276,8 @@ public class ServiceManagementService : IServiceManagementService
         // Only these gRPC status codes are retried: Unavailable, DeadlineExceeded, Aborted,
         // Internal and ResourceExhausted. Any other code, such as InvalidArgument, NotFound,
         // PermissionDenied or Unauthenticated, fails on the first attempt and goes straight to
-        // MapRpcException. Adding a code here makes every method in this class retry it.
+        // MapRpcException. Adding a code here makes every method in this class but service
+        // registration and grants, which retry only on Unavailable, retry it.
         if (exception is RpcException rpcEx)
         {
             return rpcEx.StatusCode switch
@@ -1290,8 +1291,7 @@ public class ServiceManagementService : IServiceManagementService
             };
         }
 
-        // Exceptions that are not RpcException are judged by RetryHelper.IsTransientError. This
-        // predicate is therefore shared by every call in the class.
+        // Exceptions that are not RpcException are judged by RetryHelper.IsTransientError.
         return RetryHelper.IsTransientError(exception);
     }
 

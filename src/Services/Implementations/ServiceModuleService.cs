@@ -25,7 +25,8 @@ namespace AuthClient.Services.Implementations
     {
         /// <summary>
         /// The generated gRPC client that makes every remote call. Each public method wraps its
-        /// call in RetryHelper with the same options and retry filter.
+        /// call in RetryHelper with the same options; creates, deletes, links and unlinks retry
+        /// only on Unavailable, the other calls through ShouldRetryGrpcError.
         /// </summary>
         private readonly AuthServer.Contracts.ServiceModuleService.ServiceModuleServiceClient _grpcClient;
         /// <summary>
@@ -90,9 +91,8 @@ namespace AuthClient.Services.Implementations
                 };
 
                 // The deadline is computed inside the lambda, so each retry attempt gets a full
-                // OperationTimeout of its own. For example, with a 10-second timeout and three
-                // attempts, the caller may wait about 30 seconds plus the retry delays.
-                // ShouldRetryGrpcError decides which failures are attempted again.
+                // OperationTimeout of its own. Only Unavailable is retried, as the create may already
+                // have reached the server.
                 var response = await RetryHelper.ExecuteWithRetryAsync(
                     async () => await _grpcClient.CreateServiceModuleAsync(
                         request,

@@ -55,7 +55,7 @@ public interface IServiceManagementService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Regenerates service credentials (ClientId and ClientSecret).
+    /// Regenerates service credentials (ApiKey and ApiSecret).
     /// </summary>
     Task<ServiceCredentialsResult> RegenerateCredentialsAsync(
         string serviceId,
